@@ -39,7 +39,7 @@ namespace BravoLin
 					// Headers and cookies are stored on the shared session, not the clone, so
 					// later requests built from ChatM.ApiSession carry them.
 					ChatM.ApiSession.ResponseHeader = response.Headers.ToList();
-					ChatM.ApiSession.ResponseCookie = response.Cookies.ToList();
+					ChatM.ApiSession.ResponseCookie = response.Cookies.Cast<Cookie>().ToList();
 					Step = 6;
 					if (!string.IsNullOrEmpty(Hasil.Output))
 					{
@@ -47,7 +47,7 @@ namespace BravoLin
 						ObsalinLogin Hasils = JsonConvert.DeserializeObject<ObsalinLogin>(Hasil.Output);
 						ChatM.CurrentUser = Hasils.Entity;
 						Step = 8;
-						foreach (var item in response.Cookies)
+						foreach (Cookie item in response.Cookies)
 						{
 							if (item.Name == ".AspNetAuth")
 							{

@@ -345,11 +345,11 @@ namespace JalteVik
                     WindowStyle = ProcessWindowStyle.Minimized
                 };
 
-                startInfo.ArgumentList.Add(config64);
-                startInfo.ArgumentList.Add($"{ServerPort}");
+                startInfo.Arguments = $"\"{config64}\"";
+                startInfo.Arguments += $" \"{ServerPort}\"";
                 if (debugMode)
                 {
-                    startInfo.ArgumentList.Add($"debug");
+                    startInfo.Arguments += " \"debug\"";
                 }
                 var process = new Process();
                 process.StartInfo = startInfo;
@@ -411,7 +411,7 @@ namespace JalteVik
                     slash = "/";
                 }
 
-                string chatSessionParentDir = ChatM.Cfg.ChatSessionPath.Split("Bin")[0];
+                string chatSessionParentDir = ChatM.Cfg.ChatSessionPath.Split(new[] { "Bin" }, StringSplitOptions.None)[0];
                 string updaterPath = Path.Combine(Path.Combine(chatSessionParentDir, "Update"), "ObsalinUpdater.exe");
                 string zipFilePath = Path.Combine(Path.Combine(chatSessionParentDir, "Update"), $"ObsalinChatSessionv{version.Replace("\"", "")}.zip");
                 string nameExeExtract = "ObsalinChatSession.exe";
@@ -428,9 +428,9 @@ namespace JalteVik
                     WindowStyle = ProcessWindowStyle.Normal
                 };
 
-                startInfo.ArgumentList.Add(nameExeExtract);
-                startInfo.ArgumentList.Add(extractFilePath);
-                startInfo.ArgumentList.Add(chatSessionParentDir);
+                startInfo.Arguments = $"\"{nameExeExtract}\"";
+                startInfo.Arguments += $" \"{extractFilePath}\"";
+                startInfo.Arguments += $" \"{chatSessionParentDir}\"";
                 var process = new Process();
                 process.StartInfo = startInfo;
                 process.EnableRaisingEvents = true;
@@ -581,11 +581,11 @@ namespace JalteVik
                     WindowStyle = ProcessWindowStyle.Minimized
                 };
 
-                startInfo.ArgumentList.Add(config64);
-                startInfo.ArgumentList.Add($"{ServerSessionPort}");
+                startInfo.Arguments = $"\"{config64}\"";
+                startInfo.Arguments += $" \"{ServerSessionPort}\"";
                 if (debugMode)
                 {
-                    startInfo.ArgumentList.Add($"debug");
+                    startInfo.Arguments += " \"debug\"";
                 }
                 var process = new Process();
                 process.StartInfo = startInfo;

@@ -197,7 +197,7 @@ public partial class Form1 : Form
     /// <summary>
     /// Auto Check Obsalin Manager Update
     /// </summary>
-    private async void CheckUpdateChatManager()
+    private async void StartCheckUpdateInduk()
     {
         while (true)
         {

@@ -18,7 +18,6 @@ using RabbitMQ.Client.Exceptions;
 using RestSharp;
 
 using Serenity;
-using Serenity.Data;
 
 using Serilog;
 using Serilog.Events;
@@ -40,17 +39,12 @@ namespace JalteVik;
 public partial class Form1 : Form
 {
     // ChatManager's Allsockets
-    private static Dictionary<long, IWebSocketConnection> allChatManagerSockets;
 
-    private static bool reconnectRabbit = false;
-    public static int reconnectCountdownDurationStart = 5;
 
-    public static int reconnectCountdownState = 1;
     // Multiply countdown duration with reconnectCountdownState
     // every failed reconnection we can wait longer for every failed reconnection
     // Once success reset to 1 and reset reconnectProgress to 0
 
-    public static int reconnectProgress = 0;
 
     /// <summary>
     /// Tears down any previous channel and connection, opens new ones, declares the queue and
@@ -126,6 +120,11 @@ public partial class Form1 : Form
                     // consumes from its own queue.
                     var r_queue = $"server-{ChatM.Cfg.Key}-{ChatM.Cfg.Rabbit_Domain}";
                     RabbitReceiver(r_queue);
+                    var h_queue = $"host-{ChatM.Cfg.Key}-{ChatM.Cfg.Rabbit_Domain}";
+                    ChatM._channel.QueueDeclare(queue: h_queue, durable: true, exclusive: false, autoDelete: false, arguments: null);
+                    var hostConsumer = new EventingBasicConsumer(ChatM._channel);
+                    hostConsumer.Received += MsgMgr_Received;
+                    ChatM._channel.BasicConsume(queue: h_queue, autoAck: false, consumer: hostConsumer);
                     step = 19;
                     // The shutdown handler is attached only after the consumer is running. Each
                     // new connection gets its own subscription.

@@ -1,0 +1,18 @@
+namespace JalteVik;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new Form1());
+    }
+}
+
+public static class ControlExtensions
+{
+    /// <summary>The generic Control.Invoke of newer frameworks: runs the function on the control's thread.</summary>
+    public static T Invoke<T>(this Control control, Func<T> method) => (T)control.Invoke(method);
+}
