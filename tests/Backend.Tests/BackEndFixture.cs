@@ -23,6 +23,7 @@ namespace Backend.Tests
 			backEnd = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "BackEnd.exe")}\" {Url} \"{Path.Combine(dir, "data.json")}\"")
 			{ UseShellExecute = false, RedirectStandardOutput = true });
 			backEnd.StandardOutput.ReadLine();
+			new Thread(() => backEnd.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
 		}
 
 		public static int FreePort()

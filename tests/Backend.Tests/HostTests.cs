@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using BravoLin;
+using BravoLin.Models;
+using Newtonsoft.Json;
+using RabbitMQ.Client;
+using Xunit;
+
+namespace Backend.Tests
+{
+	/// <summary>
+	/// Starts ObsalinHost.exe as a user would (its config.json pointed at the back end's replacement
+	/// and the loopback broker, the stand-in programs laid out beside it) and watches it through the
+	/// stats it sends, its log, the broker and its WebSocket servers.
+	/// </summary>
+	public class HostFixture : IDisposable
+	{
+		public readonly BackEndFixture BackEnd = new BackEndFixture();
+		public readonly string Root = Path.Combine(Path.GetTempPath(), "obsalin-" + Guid.NewGuid().ToString("N"));
+		public readonly string Domain = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
+		public readonly List<string> Output = new List<string>();
+		private readonly Process host;
+
+		public HostFixture()
+		{
+			string dir = AppDomain.CurrentDomain.BaseDirectory;
+			foreach (string folder in new[] { "Work", "ChatManager/Bin", "ChatSession/Bin" })
+				Directory.CreateDirectory(Path.Combine(Root, folder));
+			File.Copy(Path.Combine(dir, "ObsalinChatManager.exe"), Path.Combine(Root, "ChatManager/Bin/ObsalinChatManager.exe"));
+			File.Copy(Path.Combine(dir, "ObsalinChatManager.exe"), Path.Combine(Root, "ChatSession/Bin/ObsalinChatSession.exe"));
+			File.WriteAllText(Path.Combine(Root, "config.json"), JsonConvert.SerializeObject(new HostConfig
+			{
+				Id = 7, Key = "host-key-7", Username = "host-admin", Password = "host-secret", BaseUrl = BackEnd.Url,
+				Rabbit_HostName = "127.0.0.1", Rabbit_Port = 5672, Rabbit_UserName = "guest", Rabbit_Password = "guest",
+				Rabbit_Domain = Domain, ChatManagerPath = Path.Combine(Root, "ChatManager/Bin/ObsalinChatManager.exe"),
+				ChatSessionPath = Path.Combine(Root, "ChatSession/Bin/ObsalinChatSession.exe"), LoadChatSession = true,
+				Cashier_Port = BackEndFixture.FreePort()
+			}));
+			host = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "ObsalinHost.exe")}\"")
+			{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.Combine(Root, "Work") });
+			host.OutputDataReceived += (sender, e) => { lock (Output) Output.Add(e.Data); };
+			host.BeginOutputReadLine();
+			Assert.True(WaitFor(() => Log.Contains("RabbitMQ Connected"), 60), Log);
+		}
+
+		public string Log => !Directory.Exists(Path.Combine(Root, "Logs")) ? "" : string.Concat(Directory.GetFiles(Path.Combine(Root, "Logs")).Select(File.ReadAllText));
+
+		public ObsalinHost Stats()
+		{
+			BackEnd.SignOut();
+			new Api().AutoLogin().Wait();
+			return new Api().GetDetail(7, "host-key-7").Result.Data;
+		}
+
+		public IModel Broker() => new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection().CreateModel();
+
+		public static bool WaitFor(Func<bool> condition, int seconds)
+		{
+			for (int i = 0; i < seconds * 4; i++, Thread.Sleep(250))
+				if (condition()) return true;
+			return condition();
+		}
+
+		public void Dispose()
+		{
+			host.Kill();
+			Process.Start("pkill", $"-f {Root}").WaitForExit();
+			BackEnd.Dispose();
+		}
+	}
+
+	public class HostTests : IClassFixture<HostFixture>
+	{
+		private readonly HostFixture host;
+
+		public HostTests(HostFixture host) => this.host = host;
+
+		private int Running(string name) => Process.GetProcesses().Count(p =>
+		{
+			try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(Path.Combine(host.Root, name)); }
+			catch (IOException) { return false; }
+		});
+
+		private void SendTenant(string cmd, long tenantId, DateTime expire, DateTime? date = null)
+		{
+			using (IModel channel = host.Broker())
+			{
+				string json = JsonConvert.SerializeObject(new RabbitMsg<ObsalinTenantUser>
+				{
+					Source = "tenant", Cmd = cmd,
+					Data = new ObsalinTenantUser { TenantId = tenantId, UserId = tenantId - 90, Username = "u" + tenantId, TnNm = "T" + tenantId, ExpireDate = expire, Date = date }
+				});
+				channel.BasicPublish("", $"host-host-key-7-{host.Domain}", null, Encoding.UTF8.GetBytes(json));
+			}
+		}
+
+		[Fact]
+		public void StartUp_SignsIn_FillsTenants_StartsProcessesOfUnexpiredTenants()
+		{
+			Assert.Contains("Tenant Warung Citra is Expired", host.Log);
+			Assert.True(HostFixture.WaitFor(() => host.Stats().TenantCount == 3, 20));
+			Assert.True(Running("ChatManager/Bin") >= 2);
+			Assert.True(Running("ChatSession/Bin") >= 2);
+		}
+
+		[Fact]
+		public void TenantCommands_FromHostQueue_StartAndStopProcesses()
+		{
+			SendTenant("add", 150, DateTime.UtcNow.AddDays(30));
+			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Running ChatSession tenant 150"), 20), host.Log);
+			SendTenant("remove", 150, DateTime.UtcNow.AddDays(30), DateTime.UtcNow.AddMinutes(1));
+			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Stopping T150"), 20), host.Log);
+			SendTenant("add", 151, DateTime.UtcNow.AddDays(-1));
+			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Tenant T151 is Expired"), 20), host.Log);
+			SendTenant("add", 152, DateTime.UtcNow.AddDays(30), DateTime.UtcNow.AddDays(-1));
+			SendTenant("restart", 153, DateTime.UtcNow.AddDays(30));
+			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Running tenant 153"), 20), host.Log);
+			Assert.DoesNotContain("tenant 152", host.Log);
+		}
+
+		[Fact]
+		public void ChatManagerSocket_ReceivesClosedOrderFromCashierQueue()
+		{
+			string port = host.Output.ToList().First(x => x != null && x.StartsWith("Host port: ")).Split(' ')[2];
+			var received = new List<string>();
+			using (var socket = new WebSocketSharp.WebSocket($"ws://127.0.0.1:{port}/"))
+			{
+				socket.OnMessage += (sender, e) => { lock (received) received.Add(e.Data); };
+				socket.Connect();
+				socket.Send(Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"tenantId\":101,\"cmd\":\"hello\",\"data\":\"\"}")));
+				Assert.True(HostFixture.WaitFor(() => host.Log.Contains("ChatManager 101 : hello"), 10));
+				using (IModel channel = host.Broker())
+				{
+					channel.ExchangeDeclare("obsalin-test", "direct");
+					channel.QueueBind($"server-host-key-7-{host.Domain}", "obsalin-test", "cashier");
+					channel.BasicPublish("obsalin-test", "cashier", null, Encoding.UTF8.GetBytes("{\"type\":\"payment\",\"order_id\":\"ORD-9\",\"from_uid\":\"u1\",\"status\":\"OK\"}"));
+				}
+				Assert.True(HostFixture.WaitFor(() => received.Count > 0, 10));
+			}
+			var message = JsonConvert.DeserializeObject<Dictionary<string, object>>(Encoding.UTF8.GetString(Convert.FromBase64String(received[0])));
+			Assert.Equal("orderMessage", message["cmd"]);
+			Assert.Contains("ORD-9", (string)message["data"]);
+		}
+	}
+}
