@@ -29,8 +29,13 @@ namespace Backend.Tests
 		public HostFixture()
 		{
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			foreach (string folder in new[] { "Work", "ChatManager/Bin", "ChatSession/Bin" })
+			foreach (string folder in new[] { "Work", "ChatManager/Bin", "ChatSession/Bin", "ChatSession/Update" })
 				Directory.CreateDirectory(Path.Combine(Root, folder));
+			foreach (string file in new[] { "ObsalinUpdater.exe", "BravoLin.dll", "Serenity.dll" })
+				File.Copy(Path.Combine(dir, file), Path.Combine(Root, "ChatSession/Update", file));
+			using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(Root, "ChatSession/Update/ObsalinChatSessionv1.0.1.0.zip"), System.IO.Compression.ZipArchiveMode.Create))
+			using (var writer = new StreamWriter(zip.CreateEntry("updated.txt").Open()))
+				writer.Write("1.0.1.0");
 			File.Copy(Path.Combine(dir, "ObsalinChatManager.exe"), Path.Combine(Root, "ChatManager/Bin/ObsalinChatManager.exe"));
 			File.Copy(Path.Combine(dir, "ObsalinChatManager.exe"), Path.Combine(Root, "ChatSession/Bin/ObsalinChatSession.exe"));
 			File.WriteAllText(Path.Combine(Root, "config.json"), JsonConvert.SerializeObject(new HostConfig
@@ -105,7 +110,7 @@ namespace Backend.Tests
 			Assert.Contains("Tenant Warung Citra is Expired", host.Log);
 			Assert.True(HostFixture.WaitFor(() => host.Stats().TenantCount == 3, 20));
 			Assert.True(Running("ChatManager/Bin") >= 2);
-			Assert.True(Running("ChatSession/Bin") >= 2);
+			Assert.Contains("Running ChatSession tenant 102", host.Log);
 		}
 
 		[Fact]
@@ -145,6 +150,28 @@ namespace Backend.Tests
 			var message = JsonConvert.DeserializeObject<Dictionary<string, object>>(Encoding.UTF8.GetString(Convert.FromBase64String(received[0])));
 			Assert.Equal("orderMessage", message["cmd"]);
 			Assert.Contains("ORD-9", (string)message["data"]);
+		}
+	
+		[Fact]
+		public void ChatSessions_AllConnected_ParentUpdatesAndSessionsStartAgain()
+		{
+			List<string> output = host.Output.ToList();
+			string port = output[output.FindIndex(x => x != null && x.StartsWith("Config: {\"Username\"")) + 1].Split(' ')[2];
+			var sockets = new[] { 101, 102 }.Select(id =>
+			{
+				var socket = new WebSocketSharp.WebSocket($"ws://127.0.0.1:{port}/");
+				socket.SetCookie(new WebSocketSharp.Net.Cookie("tenantId", id.ToString()));
+				return socket;
+			}).ToList();
+			var parent = new List<string>();
+			sockets[0].OnMessage += (sender, e) => { lock (parent) parent.Add(e.Data); };
+			sockets.ForEach(x => x.Connect());
+			Assert.True(HostFixture.WaitFor(() => parent.Count > 0, 15), host.Log);
+			Assert.Contains("updateInduk", Encoding.UTF8.GetString(Convert.FromBase64String(parent[0])));
+			sockets[0].Send(Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"tenantId\":101,\"cmd\":\"updateInduk\",\"data\":\"1.0.1.0\"}")));
+			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Done Updating ObsalinChatSession to v1.0.1.0"), 20), host.Log);
+			Assert.Equal("1.0.1.0", File.ReadAllText(Path.Combine(host.Root, "ChatSession/updated.txt")));
+			sockets.ForEach(x => x.Close());
 		}
 	}
 }
