@@ -24,9 +24,11 @@ namespace Backend.Tests
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "obsalin-" + Guid.NewGuid().ToString("N"));
 		public readonly string Domain = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
 		public readonly List<string> Output = new List<string>();
-		private readonly Process host;
+		public readonly Process host;
 
-		public HostFixture()
+		public HostFixture() : this("RabbitMQ Connected") { }
+
+		internal HostFixture(string startedWhen)
 		{
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
 			foreach (string folder in new[] { "Work", "ChatManager/Bin", "ChatSession/Bin", "ChatSession/Update" })
@@ -50,7 +52,7 @@ namespace Backend.Tests
 			{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.Combine(Root, "Work") });
 			host.OutputDataReceived += (sender, e) => { lock (Output) Output.Add(e.Data); };
 			host.BeginOutputReadLine();
-			Assert.True(WaitFor(() => Log.Contains("RabbitMQ Connected"), 60), Log);
+			Assert.True(WaitFor(() => Log.Contains(startedWhen), 60), Log);
 		}
 
 		public string Log => !Directory.Exists(Path.Combine(Root, "Logs")) ? "" : string.Concat(Directory.GetFiles(Path.Combine(Root, "Logs")).Select(File.ReadAllText));
@@ -64,6 +66,12 @@ namespace Backend.Tests
 
 		public IModel Broker() => new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection().CreateModel();
 
+		public int Running(string name) => Process.GetProcesses().Count(p =>
+		{
+			try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(Path.Combine(Root, name)); }
+			catch (IOException) { return false; }
+		});
+
 		public static bool WaitFor(Func<bool> condition, int seconds)
 		{
 			for (int i = 0; i < seconds * 4; i++, Thread.Sleep(250))
@@ -73,7 +81,8 @@ namespace Backend.Tests
 
 		public void Dispose()
 		{
-			host.Kill();
+			if (!host.HasExited)
+				host.Kill();
 			Process.Start("pkill", $"-f {Root}").WaitForExit();
 			BackEnd.Dispose();
 		}
@@ -84,12 +93,6 @@ namespace Backend.Tests
 		private readonly HostFixture host;
 
 		public HostTests(HostFixture host) => this.host = host;
-
-		private int Running(string name) => Process.GetProcesses().Count(p =>
-		{
-			try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(Path.Combine(host.Root, name)); }
-			catch (IOException) { return false; }
-		});
 
 		private void SendTenant(string cmd, long tenantId, DateTime expire, DateTime? date = null)
 		{
@@ -109,7 +112,7 @@ namespace Backend.Tests
 		{
 			Assert.Contains("Tenant Warung Citra is Expired", host.Log);
 			Assert.True(HostFixture.WaitFor(() => host.Stats().TenantCount == 3, 20));
-			Assert.True(Running("ChatManager/Bin") >= 2);
+			Assert.True(host.Running("ChatManager/Bin") >= 2);
 			Assert.Contains("Running ChatSession tenant 102", host.Log);
 		}
 
@@ -172,6 +175,32 @@ namespace Backend.Tests
 			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Done Updating ObsalinChatSession to v1.0.1.0"), 20), host.Log);
 			Assert.Equal("1.0.1.0", File.ReadAllText(Path.Combine(host.Root, "ChatSession/updated.txt")));
 			sockets.ForEach(x => x.Close());
+		}
+	}
+
+	public class BrokerTests
+	{
+		private static void Broker(string command) => Process.Start("rabbitmqctl", command).WaitForExit();
+
+		[Fact]
+		public void BrokerDownAtStart_ReconnectsOnceUp_ThenHostDeleteKillsAllProcesses()
+		{
+			Broker("stop_app");
+			try
+			{
+				using (var host = new HostFixture("RabbitMQ Disconnected"))
+				{
+					Broker("start_app");
+					Assert.True(HostFixture.WaitFor(() => host.Log.Contains("RabbitMQ Reconnected"), 90), host.Log);
+					using (IModel channel = host.Broker())
+						channel.BasicPublish("", $"host-host-key-7-{host.Domain}", null, Encoding.UTF8.GetBytes("{\"Source\":\"host\",\"Cmd\":\"update\",\"Data\":{\"Id\":7,\"Key\":\"host-key-7\",\"Status\":2}}"));
+					Assert.True(HostFixture.WaitFor(() => host.Running("Bin/Obsalin") == 0, 20));
+				}
+			}
+			finally
+			{
+				Broker("start_app");
+			}
 		}
 	}
 }
