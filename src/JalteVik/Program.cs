@@ -8,6 +8,9 @@ internal static class Program
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new Form1());
+        // Under Mono, Application.Exit ends the loop without FormClosed; the update loops' threads
+        // would keep the process alive.
+        Environment.Exit(0);
     }
 }
 

@@ -183,7 +183,7 @@ namespace Backend.Tests
 		private static void Broker(string command) => Process.Start("rabbitmqctl", command).WaitForExit();
 
 		[Fact]
-		public void BrokerDownAtStart_ReconnectsOnceUp_ThenHostDeleteKillsAllProcesses()
+		public void BrokerDownAtStart_ReconnectsOnceUp_ThenHostDeleteKillsAllAndExits()
 		{
 			Broker("stop_app");
 			try
@@ -195,6 +195,7 @@ namespace Backend.Tests
 					using (IModel channel = host.Broker())
 						channel.BasicPublish("", $"host-host-key-7-{host.Domain}", null, Encoding.UTF8.GetBytes("{\"Source\":\"host\",\"Cmd\":\"update\",\"Data\":{\"Id\":7,\"Key\":\"host-key-7\",\"Status\":2}}"));
 					Assert.True(HostFixture.WaitFor(() => host.Running("Bin/Obsalin") == 0, 20));
+					Assert.True(host.host.WaitForExit(20000));
 				}
 			}
 			finally
