@@ -24,6 +24,7 @@ namespace Backend.Tests
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "obsalin-" + Guid.NewGuid().ToString("N"));
 		public readonly string Domain = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
 		public readonly List<string> Output = new List<string>();
+		public readonly int CashierPort = BackEndFixture.FreePort();
 		public readonly Process host;
 
 		public HostFixture() : this("RabbitMQ Connected") { }
@@ -46,7 +47,7 @@ namespace Backend.Tests
 				Rabbit_HostName = "127.0.0.1", Rabbit_Port = 5672, Rabbit_UserName = "guest", Rabbit_Password = "guest",
 				Rabbit_Domain = Domain, ChatManagerPath = Path.Combine(Root, "ChatManager/Bin/ObsalinChatManager.exe"),
 				ChatSessionPath = Path.Combine(Root, "ChatSession/Bin/ObsalinChatSession.exe"), LoadChatSession = true,
-				Cashier_Port = BackEndFixture.FreePort()
+				Cashier_Port = CashierPort
 			}));
 			host = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "ObsalinHost.exe")}\"")
 			{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.Combine(Root, "Work") });
@@ -119,6 +120,8 @@ namespace Backend.Tests
 		[Fact]
 		public void TenantCommands_FromHostQueue_StartAndStopProcesses()
 		{
+			using (IModel channel = host.Broker())
+				channel.BasicPublish("", $"host-host-key-7-{host.Domain}", null, Encoding.UTF8.GetBytes("not a command"));
 			SendTenant("add", 150, DateTime.UtcNow.AddDays(30));
 			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Running ChatSession tenant 150"), 20), host.Log);
 			SendTenant("remove", 150, DateTime.UtcNow.AddDays(30), DateTime.UtcNow.AddMinutes(1));
@@ -155,6 +158,28 @@ namespace Backend.Tests
 			Assert.Contains("ORD-9", (string)message["data"]);
 		}
 	
+		[Fact]
+		public void ClosedOrder_GoesToTheCashierSocketThatSentIt()
+		{
+			var received = new List<string>();
+			using (var socket = new WebSocketSharp.WebSocket($"ws://127.0.0.1:{host.CashierPort}/"))
+			{
+				socket.SetCookie(new WebSocketSharp.Net.Cookie("token", "till-1"));
+				socket.OnMessage += (sender, e) => { lock (received) received.Add(e.Data); };
+				socket.Connect();
+				socket.Send("{\"command\":\"open_bill\",\"orderId\":\"ORD-7\"}");
+				Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Cashier till-1"), 10));
+				using (IModel channel = host.Broker())
+				{
+					channel.ExchangeDeclare("obsalin-test", "direct");
+					channel.QueueBind($"server-host-key-7-{host.Domain}", "obsalin-test", "cashier");
+					channel.BasicPublish("obsalin-test", "cashier", null, Encoding.UTF8.GetBytes("{\"type\":\"payment\",\"order_id\":\"ORD-7\",\"device_name\":\"QRIS\",\"status\":\"OK\"}"));
+				}
+				Assert.True(HostFixture.WaitFor(() => received.Count > 0, 10), host.Log);
+			}
+			Assert.Equal("{\"command\":\"close_bill\",\"orderId\":\"ORD-7\",\"paymentType\":\"QRIS\"}", received[0]);
+		}
+
 		[Fact]
 		public void ChatSessions_AllConnected_ParentUpdatesAndSessionsStartAgain()
 		{
