@@ -135,7 +135,7 @@ namespace Backend.Tests
 		}
 
 		[Fact]
-		public void ChatManagerSocket_ReceivesClosedOrderFromCashierQueue()
+		public void ChatManagerSocket_ReceivesOrderMessagesFromCashierCompanyAndAmsKeys()
 		{
 			string port = host.Output.ToList().First(x => x != null && x.StartsWith("Host port: ")).Split(' ')[2];
 			var received = new List<string>();
@@ -150,12 +150,19 @@ namespace Backend.Tests
 					channel.ExchangeDeclare("obsalin-test", "direct");
 					channel.QueueBind($"server-host-key-7-{host.Domain}", "obsalin-test", "cashier");
 					channel.BasicPublish("obsalin-test", "cashier", null, Encoding.UTF8.GetBytes("{\"type\":\"payment\",\"order_id\":\"ORD-9\",\"from_uid\":\"u1\",\"status\":\"OK\"}"));
+					channel.QueueBind($"server-host-key-7-{host.Domain}", "obsalin-test", "company");
+					channel.BasicPublish("obsalin-test", "company", null, Encoding.UTF8.GetBytes("{\"type\":\"customer_coupon\",\"order_id\":\"ORD-10\",\"member_name\":\"Dewi\"}"));
+					channel.QueueBind($"server-host-key-7-{host.Domain}", "obsalin-test", "ams");
+					channel.BasicPublish("obsalin-test", "ams", null, Encoding.UTF8.GetBytes("{\"type\":\"order_return\",\"order_id\":\"ORD-11\"}"));
 				}
-				Assert.True(HostFixture.WaitFor(() => received.Count > 0, 10));
+				Assert.True(HostFixture.WaitFor(() => received.Count >= 3, 10));
 			}
-			var message = JsonConvert.DeserializeObject<Dictionary<string, object>>(Encoding.UTF8.GetString(Convert.FromBase64String(received[0])));
-			Assert.Equal("orderMessage", message["cmd"]);
-			Assert.Contains("ORD-9", (string)message["data"]);
+			var messages = received.Select(x => JsonConvert.DeserializeObject<Dictionary<string, object>>(Encoding.UTF8.GetString(Convert.FromBase64String(x)))).ToList();
+			Assert.All(messages, x => Assert.Equal("orderMessage", x["cmd"]));
+			string data = string.Join("\n", messages.Select(x => (string)x["data"]));
+			Assert.Contains("ORD-9", data);
+			Assert.Contains("Member : Dewi.", data);
+			Assert.Contains("Hapus transaksi AMS", data);
 		}
 	
 		[Fact]
