@@ -65,7 +65,25 @@ namespace Backend.Tests
 			return new Api().GetDetail(7, "host-key-7").Result.Data;
 		}
 
-		public IModel Broker() => new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection().CreateModel();
+		/// <summary>
+		/// Publishes to the host queue, or with a routing key through an exchange bound to the server
+		/// queue, as the product's other services would.
+		/// </summary>
+		public void Publish(string json, string routingKey = null)
+		{
+			using (IConnection connection = new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection())
+			using (IModel channel = connection.CreateModel())
+			{
+				if (routingKey == null)
+				{
+					channel.BasicPublish("", $"host-host-key-7-{Domain}", null, Encoding.UTF8.GetBytes(json));
+					return;
+				}
+				channel.ExchangeDeclare("obsalin-test", "direct");
+				channel.QueueBind($"server-host-key-7-{Domain}", "obsalin-test", routingKey);
+				channel.BasicPublish("obsalin-test", routingKey, null, Encoding.UTF8.GetBytes(json));
+			}
+		}
 
 		public int Running(string name) => Process.GetProcesses().Count(p =>
 		{
@@ -97,15 +115,11 @@ namespace Backend.Tests
 
 		private void SendTenant(string cmd, long tenantId, DateTime expire, DateTime? date = null)
 		{
-			using (IModel channel = host.Broker())
+			host.Publish(JsonConvert.SerializeObject(new RabbitMsg<ObsalinTenantUser>
 			{
-				string json = JsonConvert.SerializeObject(new RabbitMsg<ObsalinTenantUser>
-				{
-					Source = "tenant", Cmd = cmd,
-					Data = new ObsalinTenantUser { TenantId = tenantId, UserId = tenantId - 90, Username = "u" + tenantId, TnNm = "T" + tenantId, ExpireDate = expire, Date = date }
-				});
-				channel.BasicPublish("", $"host-host-key-7-{host.Domain}", null, Encoding.UTF8.GetBytes(json));
-			}
+				Source = "tenant", Cmd = cmd,
+				Data = new ObsalinTenantUser { TenantId = tenantId, UserId = tenantId - 90, Username = "u" + tenantId, TnNm = "T" + tenantId, ExpireDate = expire, Date = date }
+			}));
 		}
 
 		[Fact]
@@ -120,8 +134,7 @@ namespace Backend.Tests
 		[Fact]
 		public void TenantCommands_FromHostQueue_StartAndStopProcesses()
 		{
-			using (IModel channel = host.Broker())
-				channel.BasicPublish("", $"host-host-key-7-{host.Domain}", null, Encoding.UTF8.GetBytes("not a command"));
+			host.Publish("not a command");
 			SendTenant("add", 150, DateTime.UtcNow.AddDays(30));
 			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Running ChatSession tenant 150"), 20), host.Log);
 			SendTenant("remove", 150, DateTime.UtcNow.AddDays(30), DateTime.UtcNow.AddMinutes(1));
@@ -145,16 +158,9 @@ namespace Backend.Tests
 				socket.Connect();
 				socket.Send(Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"tenantId\":101,\"cmd\":\"hello\",\"data\":\"\"}")));
 				Assert.True(HostFixture.WaitFor(() => host.Log.Contains("ChatManager 101 : hello"), 10));
-				using (IModel channel = host.Broker())
-				{
-					channel.ExchangeDeclare("obsalin-test", "direct");
-					channel.QueueBind($"server-host-key-7-{host.Domain}", "obsalin-test", "cashier");
-					channel.BasicPublish("obsalin-test", "cashier", null, Encoding.UTF8.GetBytes("{\"type\":\"payment\",\"order_id\":\"ORD-9\",\"from_uid\":\"u1\",\"status\":\"OK\"}"));
-					channel.QueueBind($"server-host-key-7-{host.Domain}", "obsalin-test", "company");
-					channel.BasicPublish("obsalin-test", "company", null, Encoding.UTF8.GetBytes("{\"type\":\"customer_coupon\",\"order_id\":\"ORD-10\",\"member_name\":\"Dewi\"}"));
-					channel.QueueBind($"server-host-key-7-{host.Domain}", "obsalin-test", "ams");
-					channel.BasicPublish("obsalin-test", "ams", null, Encoding.UTF8.GetBytes("{\"type\":\"order_return\",\"order_id\":\"ORD-11\"}"));
-				}
+				host.Publish("{\"type\":\"payment\",\"order_id\":\"ORD-9\",\"from_uid\":\"u1\",\"status\":\"OK\"}", "cashier");
+				host.Publish("{\"type\":\"customer_coupon\",\"order_id\":\"ORD-10\",\"member_name\":\"Dewi\"}", "company");
+				host.Publish("{\"type\":\"order_return\",\"order_id\":\"ORD-11\"}", "ams");
 				Assert.True(HostFixture.WaitFor(() => received.Count >= 3, 10));
 			}
 			var messages = received.Select(x => JsonConvert.DeserializeObject<Dictionary<string, object>>(Encoding.UTF8.GetString(Convert.FromBase64String(x)))).ToList();
@@ -176,12 +182,7 @@ namespace Backend.Tests
 				socket.Connect();
 				socket.Send("{\"command\":\"open_bill\",\"orderId\":\"ORD-7\"}");
 				Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Cashier till-1"), 10));
-				using (IModel channel = host.Broker())
-				{
-					channel.ExchangeDeclare("obsalin-test", "direct");
-					channel.QueueBind($"server-host-key-7-{host.Domain}", "obsalin-test", "cashier");
-					channel.BasicPublish("obsalin-test", "cashier", null, Encoding.UTF8.GetBytes("{\"type\":\"payment\",\"order_id\":\"ORD-7\",\"device_name\":\"QRIS\",\"status\":\"OK\"}"));
-				}
+				host.Publish("{\"type\":\"payment\",\"order_id\":\"ORD-7\",\"device_name\":\"QRIS\",\"status\":\"OK\"}", "cashier");
 				Assert.True(HostFixture.WaitFor(() => received.Count > 0, 10), host.Log);
 			}
 			Assert.Equal("{\"command\":\"close_bill\",\"orderId\":\"ORD-7\",\"paymentType\":\"QRIS\"}", received[0]);
@@ -224,8 +225,7 @@ namespace Backend.Tests
 				{
 					Broker("start_app");
 					Assert.True(HostFixture.WaitFor(() => host.Log.Contains("RabbitMQ Reconnected"), 90), host.Log);
-					using (IModel channel = host.Broker())
-						channel.BasicPublish("", $"host-host-key-7-{host.Domain}", null, Encoding.UTF8.GetBytes("{\"Source\":\"host\",\"Cmd\":\"update\",\"Data\":{\"Id\":7,\"Key\":\"host-key-7\",\"Status\":2}}"));
+					host.Publish("{\"Source\":\"host\",\"Cmd\":\"update\",\"Data\":{\"Id\":7,\"Key\":\"host-key-7\",\"Status\":2}}");
 					Assert.True(HostFixture.WaitFor(() => host.Running("Bin/Obsalin") == 0, 20));
 					Assert.True(host.host.WaitForExit(20000));
 				}
