@@ -122,6 +122,8 @@ namespace Backend.Tests
 			}));
 		}
 
+		private int Count(string line) => host.Log.Split('\n').Count(x => x.Contains(line));
+
 		[Fact]
 		public void StartUp_SignsIn_FillsTenants_StartsProcessesOfUnexpiredTenants()
 		{
@@ -207,6 +209,9 @@ namespace Backend.Tests
 			sockets[0].Send(Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"tenantId\":101,\"cmd\":\"updateInduk\",\"data\":\"1.0.1.0\"}")));
 			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Done Updating ObsalinChatSession to v1.0.1.0"), 20), host.Log);
 			Assert.Equal("1.0.1.0", File.ReadAllText(Path.Combine(host.Root, "ChatSession/updated.txt")));
+			// The restart loop ends at the expired tenant, last in the list; other tests change that list.
+			Assert.True(HostFixture.WaitFor(() => Count("Warung Citra is Expired") == 2, 20), host.Log);
+			Assert.Equal(2, Count("Running ChatSession tenant 102"));
 			sockets.ForEach(x => x.Close());
 		}
 	}
