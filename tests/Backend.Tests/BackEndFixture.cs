@@ -16,9 +16,11 @@ namespace Backend.Tests
 		public readonly string Url;
 		private readonly Process backEnd;
 
-		public BackEndFixture()
+		public BackEndFixture() : this($"http://127.0.0.1:{FreePort()}/") { }
+
+		internal BackEndFixture(string url)
 		{
-			Url = $"http://127.0.0.1:{FreePort()}/";
+			Url = url;
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
 			backEnd = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "BackEnd.exe")}\" {Url} \"{Path.Combine(dir, "data.json")}\"")
 			{ UseShellExecute = false, RedirectStandardOutput = true });

@@ -20,7 +20,8 @@ namespace Backend.Tests
 	/// </summary>
 	public class HostFixture : IDisposable
 	{
-		public readonly BackEndFixture BackEnd = new BackEndFixture();
+		public BackEndFixture BackEnd;
+		public readonly string BaseUrl;
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "obsalin-" + Guid.NewGuid().ToString("N"));
 		public readonly string Domain = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
 		public readonly List<string> Output = new List<string>();
@@ -29,8 +30,9 @@ namespace Backend.Tests
 
 		public HostFixture() : this("RabbitMQ Connected") { }
 
-		internal HostFixture(string startedWhen)
+		internal HostFixture(string startedWhen, bool backEndDown = false)
 		{
+			BaseUrl = backEndDown ? $"http://127.0.0.1:{BackEndFixture.FreePort()}/" : (BackEnd = new BackEndFixture()).Url;
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
 			foreach (string folder in new[] { "Work", "ChatManager/Bin", "ChatSession/Bin", "ChatSession/Update" })
 				Directory.CreateDirectory(Path.Combine(Root, folder));
@@ -43,14 +45,14 @@ namespace Backend.Tests
 			File.Copy(Path.Combine(dir, "ObsalinChatManager.exe"), Path.Combine(Root, "ChatSession/Bin/ObsalinChatSession.exe"));
 			File.WriteAllText(Path.Combine(Root, "config.json"), JsonConvert.SerializeObject(new HostConfig
 			{
-				Id = 7, Key = "host-key-7", Username = "host-admin", Password = "host-secret", BaseUrl = BackEnd.Url,
+				Id = 7, Key = "host-key-7", Username = "host-admin", Password = "host-secret", BaseUrl = BaseUrl,
 				Rabbit_HostName = "127.0.0.1", Rabbit_Port = 5672, Rabbit_UserName = "guest", Rabbit_Password = "guest",
 				Rabbit_Domain = Domain, ChatManagerPath = Path.Combine(Root, "ChatManager/Bin/ObsalinChatManager.exe"),
 				ChatSessionPath = Path.Combine(Root, "ChatSession/Bin/ObsalinChatSession.exe"), LoadChatSession = true,
 				Cashier_Port = CashierPort
 			}));
 			host = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "ObsalinHost.exe")}\"")
-			{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.Combine(Root, "Work") });
+			{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.Combine(Root, "Work"), EnvironmentVariables = { ["OBSALIN_TEST"] = Root } });
 			host.OutputDataReceived += (sender, e) => { lock (Output) Output.Add(e.Data); };
 			host.BeginOutputReadLine();
 			Assert.True(WaitFor(() => Log.Contains(startedWhen), 60), Log);
@@ -85,11 +87,17 @@ namespace Backend.Tests
 			}
 		}
 
-		public int Running(string name) => Process.GetProcesses().Count(p =>
+		/// <summary>The ids of this host's processes and of those it started (a restarted host included) whose command line names <paramref name="name"/>.</summary>
+		public List<string> Processes(string name) => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(pid =>
 		{
-			try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(Path.Combine(Root, name)); }
-			catch (IOException) { return false; }
-		});
+			// An exited process not yet reaped has an empty command line, and reading its environment fails.
+			try { return File.ReadAllText($"/proc/{pid}/cmdline") is string line && line != "" && line.Contains(name) && File.ReadAllText($"/proc/{pid}/environ").Contains("OBSALIN_TEST=" + Root); }
+			catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { return false; }
+		}).ToList();
+
+		public int Running(string name) => Processes(name).Count;
+
+		public int Count(string line) => Log.Split('\n').Count(x => x.Contains(line));
 
 		public static bool WaitFor(Func<bool> condition, int seconds)
 		{
@@ -100,10 +108,10 @@ namespace Backend.Tests
 
 		public void Dispose()
 		{
-			if (!host.HasExited)
-				host.Kill();
-			Process.Start("pkill", $"-f {Root}").WaitForExit();
-			BackEnd.Dispose();
+			string running = string.Join(" ", Processes(""));
+			if (running != "")
+				Process.Start("kill", "-9 " + running).WaitForExit();
+			BackEnd?.Dispose();
 		}
 	}
 
@@ -121,8 +129,6 @@ namespace Backend.Tests
 				Data = new ObsalinTenantUser { TenantId = tenantId, UserId = tenantId - 90, Username = "u" + tenantId, TnNm = "T" + tenantId, ExpireDate = expire, Date = date }
 			}));
 		}
-
-		private int Count(string line) => host.Log.Split('\n').Count(x => x.Contains(line));
 
 		[Fact]
 		public void StartUp_SignsIn_FillsTenants_StartsProcessesOfUnexpiredTenants()
@@ -210,13 +216,13 @@ namespace Backend.Tests
 			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Done Updating ObsalinChatSession to v1.0.1.0"), 20), host.Log);
 			Assert.Equal("1.0.1.0", File.ReadAllText(Path.Combine(host.Root, "ChatSession/updated.txt")));
 			// The restart loop ends at the expired tenant, last in the list; other tests change that list.
-			Assert.True(HostFixture.WaitFor(() => Count("Warung Citra is Expired") == 2, 20), host.Log);
-			Assert.Equal(2, Count("Running ChatSession tenant 102"));
+			Assert.True(HostFixture.WaitFor(() => host.Count("Warung Citra is Expired") == 2, 20), host.Log);
+			Assert.Equal(2, host.Count("Running ChatSession tenant 102"));
 			sockets.ForEach(x => x.Close());
 		}
 	}
 
-	public class BrokerTests
+	public class OutageTests
 	{
 		private static void Broker(string command) => Process.Start("rabbitmqctl", command).WaitForExit();
 
@@ -238,6 +244,18 @@ namespace Backend.Tests
 			finally
 			{
 				Broker("start_app");
+			}
+		}
+
+		[Fact]
+		public void BackEndDownAtStart_SignInRetriedUntilItAnswers()
+		{
+			using (var host = new HostFixture("Login failed, relogin", backEndDown: true))
+			{
+				host.BackEnd = new BackEndFixture(host.BaseUrl);
+				Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Logged in as host-admin"), 45), host.Log);
+				Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Running tenant 101"), 10), host.Log);
+				Assert.Equal(1, host.Count("Login failed, relogin"));
 			}
 		}
 	}
