@@ -18,11 +18,11 @@ namespace Backend.Tests
 
 		public BackEndFixture() : this($"http://127.0.0.1:{FreePort()}/") { }
 
-		internal BackEndFixture(string url)
+		internal BackEndFixture(string url, string data = "data.json")
 		{
 			Url = url;
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			backEnd = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "BackEnd.exe")}\" {Url} \"{Path.Combine(dir, "data.json")}\"")
+			backEnd = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "BackEnd.exe")}\" {Url} \"{Path.Combine(dir, data)}\"")
 			{ UseShellExecute = false, RedirectStandardOutput = true });
 			backEnd.StandardOutput.ReadLine();
 			new Thread(() => backEnd.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();

@@ -30,17 +30,23 @@ namespace Backend.Tests
 
 		public HostFixture() : this("RabbitMQ Connected") { }
 
-		internal HostFixture(string startedWhen, bool backEndDown = false)
+		internal HostFixture(string startedWhen, bool backEndDown = false, string data = "data.json")
 		{
-			BaseUrl = backEndDown ? $"http://127.0.0.1:{BackEndFixture.FreePort()}/" : (BackEnd = new BackEndFixture()).Url;
+			BaseUrl = $"http://127.0.0.1:{BackEndFixture.FreePort()}/";
+			if (!backEndDown)
+				BackEnd = new BackEndFixture(BaseUrl, data);
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			foreach (string folder in new[] { "Work", "ChatManager/Bin", "ChatSession/Bin", "ChatSession/Update" })
+			foreach (string folder in new[] { "Work", "ChatManager/Bin", "ChatSession/Bin", "ChatSession/Update", "Update" })
 				Directory.CreateDirectory(Path.Combine(Root, folder));
-			foreach (string file in new[] { "ObsalinUpdater.exe", "BravoLin.dll", "Serenity.dll" })
-				File.Copy(Path.Combine(dir, file), Path.Combine(Root, "ChatSession/Update", file));
-			using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(Root, "ChatSession/Update/ObsalinChatSessionv1.0.1.0.zip"), System.IO.Compression.ZipArchiveMode.Create))
-			using (var writer = new StreamWriter(zip.CreateEntry("updated.txt").Open()))
-				writer.Write("1.0.1.0");
+			// The updater, and the updates of the chat sessions and of the host taken as downloaded.
+			foreach (string update in new[] { "ChatSession/Update/ObsalinChatSession", "Update/ObsalinHost" })
+			{
+				foreach (string file in new[] { "ObsalinUpdater.exe", "BravoLin.dll", "Serenity.dll" })
+					File.Copy(Path.Combine(dir, file), Path.Combine(Root, Path.GetDirectoryName(update), file));
+				using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(Root, update + "v1.0.1.0.zip"), System.IO.Compression.ZipArchiveMode.Create))
+				using (var writer = new StreamWriter(zip.CreateEntry("updated.txt").Open()))
+					writer.Write("1.0.1.0");
+			}
 			File.Copy(Path.Combine(dir, "ObsalinChatManager.exe"), Path.Combine(Root, "ChatManager/Bin/ObsalinChatManager.exe"));
 			File.Copy(Path.Combine(dir, "ObsalinChatManager.exe"), Path.Combine(Root, "ChatSession/Bin/ObsalinChatSession.exe"));
 			File.WriteAllText(Path.Combine(Root, "config.json"), JsonConvert.SerializeObject(new HostConfig
@@ -156,29 +162,36 @@ namespace Backend.Tests
 		}
 
 		[Fact]
-		public void ChatManagerSocket_ReceivesOrderMessagesFromCashierCompanyAndAmsKeys()
+		public void ChatManagerSockets_ClosedOneRemoved_OpenOneGetsOrdersOfCashierCompanyAndAmsKeys()
 		{
 			string port = host.Output.ToList().First(x => x != null && x.StartsWith("Host port: ")).Split(' ')[2];
 			var received = new List<string>();
-			using (var socket = new WebSocketSharp.WebSocket($"ws://127.0.0.1:{port}/"))
+			var sockets = new[] { 101, 102 }.Select(id =>
 			{
-				socket.OnMessage += (sender, e) => { lock (received) received.Add(e.Data); };
+				var socket = new WebSocketSharp.WebSocket($"ws://127.0.0.1:{port}/");
 				socket.Connect();
-				socket.Send(Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"tenantId\":101,\"cmd\":\"hello\",\"data\":\"\"}")));
-				Assert.True(HostFixture.WaitFor(() => host.Log.Contains("ChatManager 101 : hello"), 10));
-				host.Publish("{\"type\":\"payment\",\"order_id\":\"ORD-9\",\"from_uid\":\"u1\",\"status\":\"OK\"}", "cashier");
-				host.Publish("{\"type\":\"customer_coupon\",\"order_id\":\"ORD-10\",\"member_name\":\"Dewi\"}", "company");
-				host.Publish("{\"type\":\"order_return\",\"order_id\":\"ORD-11\"}", "ams");
-				Assert.True(HostFixture.WaitFor(() => received.Count >= 3, 10));
-			}
+				socket.Send(Convert.ToBase64String(Encoding.UTF8.GetBytes($"{{\"tenantId\":{id},\"cmd\":\"hello\",\"data\":\"\"}}")));
+				Assert.True(HostFixture.WaitFor(() => host.Log.Contains($"ChatManager {id} : hello"), 10));
+				return socket;
+			}).ToList();
+			// A socket left in the list after it closed would make the sends to it fail, and those after it be skipped.
+			sockets[0].Close();
+			sockets[1].OnMessage += (sender, e) => { lock (received) received.Add(e.Data); };
+			host.Publish("{\"type\":\"payment\",\"order_id\":\"ORD-9\",\"from_uid\":\"u1\",\"status\":\"OK\"}", "cashier");
+			host.Publish("{\"type\":\"order_detail\",\"order_id\":\"ORD-12\",\"from_uid\":\"u2\"}", "cashier");
+			host.Publish("{\"type\":\"customer_coupon\",\"order_id\":\"ORD-10\",\"member_name\":\"Dewi\"}", "company");
+			host.Publish("{\"type\":\"order_return\",\"order_id\":\"ORD-11\"}", "ams");
+			Assert.True(HostFixture.WaitFor(() => received.Count >= 4, 10), host.Log);
+			sockets[1].Close();
 			var messages = received.Select(x => JsonConvert.DeserializeObject<Dictionary<string, object>>(Encoding.UTF8.GetString(Convert.FromBase64String(x)))).ToList();
 			Assert.All(messages, x => Assert.Equal("orderMessage", x["cmd"]));
 			string data = string.Join("\n", messages.Select(x => (string)x["data"]));
 			Assert.Contains("ORD-9", data);
+			Assert.Contains("Order detail", data);
 			Assert.Contains("Member : Dewi.", data);
 			Assert.Contains("Hapus transaksi AMS", data);
 		}
-	
+
 		[Fact]
 		public void ClosedOrder_GoesToTheCashierSocketThatSentIt()
 		{
@@ -196,20 +209,27 @@ namespace Backend.Tests
 			Assert.Equal("{\"command\":\"close_bill\",\"orderId\":\"ORD-7\",\"paymentType\":\"QRIS\"}", received[0]);
 		}
 
-		[Fact]
-		public void ChatSessions_AllConnected_ParentUpdatesAndSessionsStartAgain()
+		/// <summary>Connects the sessions of tenants 101 (the parent, whose messages go to <paramref name="parent"/>) and 102.</summary>
+		private static List<WebSocketSharp.WebSocket> Connect(string port, List<string> parent)
 		{
-			List<string> output = host.Output.ToList();
-			string port = output[output.FindIndex(x => x != null && x.StartsWith("Config: {\"Username\"")) + 1].Split(' ')[2];
 			var sockets = new[] { 101, 102 }.Select(id =>
 			{
 				var socket = new WebSocketSharp.WebSocket($"ws://127.0.0.1:{port}/");
 				socket.SetCookie(new WebSocketSharp.Net.Cookie("tenantId", id.ToString()));
 				return socket;
 			}).ToList();
-			var parent = new List<string>();
 			sockets[0].OnMessage += (sender, e) => { lock (parent) parent.Add(e.Data); };
 			sockets.ForEach(x => x.Connect());
+			return sockets;
+		}
+
+		[Fact]
+		public void ChatSessions_AllConnected_ParentUpdatesAndSessionsStartAgain_NotAgainOnceCurrent()
+		{
+			List<string> output = host.Output.ToList();
+			string port = output[output.FindIndex(x => x != null && x.StartsWith("Config: {\"Username\"")) + 1].Split(' ')[2];
+			var parent = new List<string>();
+			List<WebSocketSharp.WebSocket> sockets = Connect(port, parent);
 			Assert.True(HostFixture.WaitFor(() => parent.Count > 0, 15), host.Log);
 			Assert.Contains("updateInduk", Encoding.UTF8.GetString(Convert.FromBase64String(parent[0])));
 			sockets[0].Send(Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"tenantId\":101,\"cmd\":\"updateInduk\",\"data\":\"1.0.1.0\"}")));
@@ -218,6 +238,13 @@ namespace Backend.Tests
 			// The restart loop ends at the expired tenant, last in the list; other tests change that list.
 			Assert.True(HostFixture.WaitFor(() => host.Count("Warung Citra is Expired") == 2, 20), host.Log);
 			Assert.Equal(2, host.Count("Running ChatSession tenant 102"));
+			sockets.ForEach(x => x.Close());
+			// All connected again, now no older than the back end's version: nothing is sent.
+			parent.Clear();
+			sockets = Connect(port, parent);
+			Assert.True(HostFixture.WaitFor(() => host.Count("Check Update ObsalinChatSession") == 2, 10), host.Log);
+			Thread.Sleep(1000);
+			Assert.Empty(parent);
 			sockets.ForEach(x => x.Close());
 		}
 	}

@@ -80,7 +80,21 @@ namespace Backend.Tests
 			string applied = null;
 			update.ApplyUpdate("2.0", (isError, message) => applied = message);
 			Assert.Equal("Extraction complete.", applied);
+		}
 
+		[Fact]
+		public void NewerHostVersion_ZipPresent_HostStopsAllRunsTheUpdaterAndExits()
+		{
+			string data = Path.Combine(root, "data.json");
+			File.WriteAllText(data, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"))
+				.Replace("\"Kd\": \"ObsalinHost\", \"Kt\": \"App\", \"St\": \"Active\", \"VersionName\": \"1.0.0.0\"", "\"Kd\": \"ObsalinHost\", \"Kt\": \"App\", \"St\": \"Active\", \"VersionName\": \"1.0.1.0\""));
+			using (var host = new HostFixture("Updating ObsalinHost from v1.0.0.0 to v1.0.1.0", data: data))
+			{
+				Assert.True(host.host.WaitForExit(30000), host.Log);
+				Assert.Contains("ApplyUpdate 1.0.1.0 : Extraction complete.", host.Log);
+				Assert.Equal(0, host.Running("Bin/Obsalin"));
+				Assert.True(HostFixture.WaitFor(() => File.Exists(Path.Combine(host.Root, "updated.txt")), 10));
+			}
 		}
 	}
 }

@@ -221,8 +221,10 @@ namespace JalteVik.Helper
                 RedirectStandardOutput = false,
                 CreateNoWindow = false,
                 WindowStyle = ProcessWindowStyle.Normal,
+                // The last quote is left open on Windows, where a closing quote after the trailing
+                // backslash would be read as part of the folder; Linux rejects an open quote.
                 Arguments = $"\"{updaterExeExtractPath}\" \"{zipPath}" +
-                $"\" \"{extractDirectory}"
+                $"\" \"{extractDirectory}" + (slash == "/" ? "\"" : "")
             };
 
             Process process = new Process { StartInfo = startInfo };
