@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using BravoLin;
 using BravoLin.Models;
 using Newtonsoft.Json;
 using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
 using Xunit;
 
 namespace Backend.Tests
@@ -283,6 +285,36 @@ namespace Backend.Tests
 				Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Logged in as host-admin"), 45), host.Log);
 				Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Running tenant 101"), 10), host.Log);
 				Assert.Equal(1, host.Count("Login failed, relogin"));
+			}
+		}
+	}
+
+	/// <summary>The host queue's consumer while the ten-minute loop updates the chat managers (only that loop sets the flag).</summary>
+	public class ConsumerTests
+	{
+		[Fact]
+		public void TenantCommandWhileChatManagersUpdate_IsNackedAndRequeued()
+		{
+			FieldInfo updating = typeof(JalteVik.Form1).GetField("IsUpdatingChatManager", BindingFlags.NonPublic | BindingFlags.Static);
+			using (IConnection connection = new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection())
+			using (var form = new JalteVik.Form1())
+			{
+				ChatM._channel = connection.CreateModel();
+				string queue = ChatM._channel.QueueDeclare().QueueName;
+				ChatM._channel.BasicPublish("", queue, null, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new RabbitMsg<ObsalinTenantUser>
+				{ Source = "tenant", Cmd = "remove", Data = new ObsalinTenantUser { TenantId = 160, Date = DateTime.UtcNow.AddMinutes(1) } })));
+				BasicGetResult delivery = ChatM._channel.BasicGet(queue, false);
+				updating.SetValue(null, true);
+				try
+				{
+					typeof(JalteVik.Form1).GetMethod("MsgMgr_Received", BindingFlags.NonPublic | BindingFlags.Instance)
+						.Invoke(form, new object[] { null, new BasicDeliverEventArgs("", delivery.DeliveryTag, false, "", queue, null, delivery.Body) });
+				}
+				finally
+				{
+					updating.SetValue(null, false);
+				}
+				Assert.True(ChatM._channel.BasicGet(queue, true)?.Redelivered);
 			}
 		}
 	}
