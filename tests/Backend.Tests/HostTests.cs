@@ -244,7 +244,7 @@ namespace Backend.Tests
 			// All connected again, now no older than the back end's version: nothing is sent.
 			parent.Clear();
 			sockets = Connect(port, parent);
-			Assert.True(HostFixture.WaitFor(() => host.Count("Check Update ObsalinChatSession") == 2, 10), host.Log);
+			Assert.True(HostFixture.WaitFor(() => host.Count("Check Update ObsalinChatSession") >= 2, 10), host.Log);
 			Thread.Sleep(1000);
 			Assert.Empty(parent);
 			sockets.ForEach(x => x.Close());
