@@ -45,9 +45,7 @@ namespace Backend.Tests
 			{
 				foreach (string file in new[] { "ObsalinUpdater.exe", "BravoLin.dll", "Serenity.dll" })
 					File.Copy(Path.Combine(dir, file), Path.Combine(Root, Path.GetDirectoryName(update), file));
-				using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(Root, update + "v1.0.1.0.zip"), System.IO.Compression.ZipArchiveMode.Create))
-				using (var writer = new StreamWriter(zip.CreateEntry("updated.txt").Open()))
-					writer.Write("1.0.1.0");
+				UpdateTests.Zip(Path.Combine(Root, update + "v1.0.1.0.zip"), "updated.txt", "1.0.1.0");
 			}
 			File.Copy(Path.Combine(dir, "ObsalinChatManager.exe"), Path.Combine(Root, "ChatManager/Bin/ObsalinChatManager.exe"));
 			File.Copy(Path.Combine(dir, "ObsalinChatManager.exe"), Path.Combine(Root, "ChatSession/Bin/ObsalinChatSession.exe"));

@@ -23,7 +23,7 @@ namespace Backend.Tests
 
 		public void Dispose() => Directory.Delete(root, true);
 
-		private string Zip(string path, string entry, string text)
+		internal static string Zip(string path, string entry, string text)
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
