@@ -126,6 +126,7 @@ public partial class Form1 : Form
         ToolStripLabel toolLabel = label == ToolLabel.Tenants ? toolStripLabelTenants
             : label == ToolLabel.Chat ? toolStripLabelChat : toolStripLabelSession;
         toolLabel.Text = $"{label}: {text}";
+        UpdateRichBox();
     }
 
     private void UpdateRichBox()

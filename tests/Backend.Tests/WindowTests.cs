@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -15,9 +16,9 @@ namespace Backend.Tests
 	{
 		private static readonly string[] Columns = { "Chat", "Session", "Start", "Stop", "Debug", "Restart", "TenantId" };
 
-		public static string Xdotool(string args)
+		public static string Xdotool(string args, string program = "xdotool")
 		{
-			var xdotool = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+			var xdotool = Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
 			string output = xdotool.StandardOutput.ReadToEnd();
 			xdotool.WaitForExit();
 			return output.Trim();
@@ -35,6 +36,18 @@ namespace Backend.Tests
 		{
 			Xdotool($"mousemove --window {Find("ObsalinHost")} 155 15 click 1 key --repeat 5 BackSpace type \"{text}\"");
 			Thread.Sleep(600);
+		}
+
+		/// <summary>
+		/// The process box's lines as "tenant program state", sorted: copied with Ctrl+A Ctrl+C and read
+		/// with xclip. After a message box the box takes the keys only once the search box was clicked, and
+		/// the click must land on the first line (one under the last line leaves nothing to copy).
+		/// </summary>
+		public static string[] ProcessBox()
+		{
+			string window = Find("ObsalinHost");
+			Xdotool($"mousemove --window {window} 155 15 click 1 mousemove --window {window} 300 428 click 1 sleep 0.3 key ctrl+a ctrl+c sleep 0.3");
+			return Regex.Replace(Xdotool("-o -selection clipboard", "xclip"), @" - .* : (\w+) pid \d+", " $1").Split('\n').OrderBy(x => x).ToArray();
 		}
 
 		/// <summary>Waits for the message box with this title and presses its button.</summary>
@@ -81,9 +94,12 @@ namespace Backend.Tests
 		[Fact]
 		public void StopAndStart_StopTwice_ChatSessionAndDoubleClickOfAStoppedTenant()
 		{
+			string[] amara = { "101 ChatManager running", "101 ChatSession running" }, budi = { "102 ChatManager running", "102 ChatSession running" };
+			Assert.Equal(amara.Concat(budi), Window.ProcessBox());
 			int started = host.Count("Running tenant 101");
 			Window.ClickCell("Stop", 0);
 			Assert.True(HostFixture.WaitFor(() => host.Running("ChatManager/Bin") == 1 && host.Running("ChatSession/Bin") == 1, 10), host.Log);
+			Assert.True(HostFixture.WaitFor(() => Window.ProcessBox().SequenceEqual(budi), 3), string.Join("\n", Window.ProcessBox()));
 			Window.ClickCell("Stop", 0);
 			Assert.True(HostFixture.WaitFor(() => host.Count("Kedai Amara Already Stopped") == 2, 10), host.Log);
 			Window.ClickCell("Chat", 0);
@@ -94,6 +110,7 @@ namespace Backend.Tests
 			Assert.True(Window.MessageBoxShown("ChatManager"));
 			Window.ClickCell("Start", 0);
 			Assert.True(HostFixture.WaitFor(() => host.Running("ChatManager/Bin") == 2 && host.Running("ChatSession/Bin") == 2, 10), host.Log);
+			Assert.True(HostFixture.WaitFor(() => Window.ProcessBox().SequenceEqual(amara.Concat(budi)), 3), string.Join("\n", Window.ProcessBox()));
 			Assert.Equal(started + 1, host.Count("Running tenant 101"));
 		}
 
