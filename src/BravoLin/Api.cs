@@ -438,10 +438,9 @@ namespace BravoLin
 
 		/// <summary>
 		/// Sends host statistics tagged with the host key. On an auth error it signs in and calls
-		/// itself again. With no flag to stop it, this repeats for as long as the sign-in succeeds
-		/// and the server keeps refusing.
+		/// itself again once, passing false so the retry cannot loop.
 		/// </summary>
-		public async Task<RsApi<ObsalinHost>> UpdateStats(int id, string key, ObsalinHost update)
+		public async Task<RsApi<ObsalinHost>> UpdateStats(int id, string key, ObsalinHost update, bool CheckAccessDenied = true)
 		{
 			RsApi<ObsalinHost> Hasil = new RsApi<ObsalinHost>();
 			int Step = 0;
@@ -460,12 +459,12 @@ namespace BravoLin
 				{
 					// CreateAsync has already retried once through its own access-denied check, so
 					// this is a second sign-in at this level.
-					if (Hasil.ErrMsg.Contains("AccessDenied") || Hasil.ErrMsg.Contains("Unauthorized") || Hasil.ErrMsg.Contains("Authorization has been denied"))
+					if (CheckAccessDenied && (Hasil.ErrMsg.Contains("AccessDenied") || Hasil.ErrMsg.Contains("Unauthorized") || Hasil.ErrMsg.Contains("Authorization has been denied")))
 					{
 						RsApi<object> RsLogin = await AutoLogin();
 						if (!RsLogin.IsError)
 						{
-							Hasil = await UpdateStats(id, key, update);
+							Hasil = await UpdateStats(id, key, update, false);
 							return Hasil;
 						}
 					}

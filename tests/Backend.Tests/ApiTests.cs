@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -103,29 +105,68 @@ namespace Backend.Tests
 			Assert.True((await api.GetDetailTenant(101)).IsError);
 		}
 
+		/// <summary>Answers every request on a free loopback port with <paramref name="answer"/>'s body until stopped.</summary>
+		private static HttpListener Listen(Func<HttpListenerContext, string> answer, out string url)
+		{
+			url = $"http://127.0.0.1:{BackEndFixture.FreePort()}/";
+			var listener = new HttpListener();
+			listener.Prefixes.Add(url);
+			listener.Start();
+			Task.Run(() =>
+			{
+				while (listener.IsListening)
+				{
+					HttpListenerContext context;
+					try { context = listener.GetContext(); }
+					catch (HttpListenerException) { return; }
+					byte[] body = Encoding.UTF8.GetBytes(answer(context));
+					context.Response.OutputStream.Write(body, 0, body.Length);
+					context.Response.Close();
+				}
+			});
+			return listener;
+		}
+
 		[Theory]
 		[InlineData("Authorization is required for this request", 403)]
 		[InlineData("You have reached limit of tenants", 429)]
 		public async Task CreateAsync_ReadsErrorCodeFromReplyBody(string message, int code)
 		{
-			int port = BackEndFixture.FreePort();
-			var listener = new HttpListener();
-			listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-			listener.Start();
-			Task responder = Task.Run(() =>
+			HttpListener listener = Listen(context =>
 			{
-				HttpListenerContext context = listener.GetContext();
-				byte[] body = Encoding.UTF8.GetBytes("{\"Error\":{\"Code\":\"Rule\",\"Message\":\"" + message + "\"}}");
 				context.Response.StatusCode = 400;
-				context.Response.OutputStream.Write(body, 0, body.Length);
-				context.Response.Close();
-			});
-			backEnd.SignOut($"http://127.0.0.1:{port}/");
+				return "{\"Error\":{\"Code\":\"Rule\",\"Message\":\"" + message + "\"}}";
+			}, out string url);
+			backEnd.SignOut(url);
 			ChatM.ApiSession.Cookie = "any";
 			RsApi<ObsalinHost> result = await api.CreateAsync("Services/Administration/Server/UpdateStats", new SaveRequest<ObsalinHost>(), false);
-			await responder;
 			listener.Stop();
 			Assert.Equal(code, result.ErrCode);
+		}
+
+		[Fact]
+		public void UpdateStats_SignInWorksButServerKeepsDenying_SignsInAgainOnceThenGivesUp()
+		{
+			var paths = new List<string>();
+			HttpListener listener = Listen(context =>
+			{
+				lock (paths) paths.Add(context.Request.Url.AbsolutePath);
+				if (context.Request.Url.AbsolutePath.EndsWith("LoginApi"))
+				{
+					context.Response.AppendHeader("Set-Cookie", ".AspNetAuth=signed-in; path=/");
+					return "{\"Entity\":{\"Username\":\"host-admin\"}}";
+				}
+				context.Response.StatusCode = 400;
+				return "{\"Error\":{\"Code\":\"AccessDenied\",\"Message\":\"Authorization has been denied for this request.\"}}";
+			}, out string url);
+			backEnd.SignOut(url);
+			ChatM.ApiSession.Cookie = "expired";
+			Task<RsApi<ObsalinHost>> stats = api.UpdateStats(7, "host-key-7", new ObsalinHost());
+			bool ended = stats.Wait(10000);
+			listener.Stop();
+			Assert.True(ended, $"{paths.Count} requests");
+			Assert.True(stats.Result.IsError);
+			Assert.Equal(4, paths.Count(x => x.EndsWith("UpdateStats")));
 		}
 	}
 }
