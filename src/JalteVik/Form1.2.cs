@@ -78,6 +78,7 @@ namespace JalteVik
                     IsUpdatingChatManager = false;
                 }
             });
+            t.IsBackground = true;
             t.Start();
 
         }
@@ -91,7 +92,7 @@ namespace JalteVik
                 string appName = "ObsalinChatManager";
                 FileVersionInfo ChatManagerExeDetail = FileVersionInfo.GetVersionInfo(ChatM.Cfg.ChatManagerPath);
                 ObsalinChatManagerVersion = ChatManagerExeDetail.FileVersion;
-                int result = ObsalinChatManagerVersion.CompareTo(ReqObsalinInfoNew.Data.VersionName);
+                int result = new Version(ObsalinChatManagerVersion).CompareTo(new Version(ReqObsalinInfoNew.Data.VersionName));
                 if (result < 0)
                 {
 
@@ -139,7 +140,7 @@ namespace JalteVik
                 {
                     FileVersionInfo ChatManagerSharedDetail = FileVersionInfo.GetVersionInfo(chatManagerSharedPath);
                     ObsalinChatManagerSharedVersion = ChatManagerSharedDetail.FileVersion;
-                    int result = ObsalinChatManagerSharedVersion.CompareTo(ReqObsalinInfoNew.Data.VersionName);
+                    int result = new Version(ObsalinChatManagerSharedVersion).CompareTo(new Version(ReqObsalinInfoNew.Data.VersionName));
                     if (result < 0)
                     {
                         Log.Information("Updating {0} from v{2} to v{1}", ReqObsalinInfoNew.Data.Kd, ReqObsalinInfoNew.Data.VersionName, ObsalinChatManagerSharedVersion);
@@ -190,7 +191,7 @@ namespace JalteVik
                         }
                         else
                         {
-                            int result = WAServiceCurrentVersion.CompareTo(ReqObsalinInfoNew.Data.VersionName);
+                            int result = new Version(WAServiceCurrentVersion).CompareTo(new Version(ReqObsalinInfoNew.Data.VersionName));
                             if (result < 0)
                             {
                                 Log.Information("Updating {0} from v{2} to v{1}", ReqObsalinInfoNew.Data.Kd, ReqObsalinInfoNew.Data.VersionName, WAServiceCurrentVersion);
@@ -258,7 +259,7 @@ namespace JalteVik
 
                         if (agentFileDetail != null)
                         {
-                            int result = agentFileDetail.FileVersion.CompareTo(ReqObsalinInfoNew.Data.VersionName);
+                            int result = new Version(agentFileDetail.FileVersion).CompareTo(new Version(ReqObsalinInfoNew.Data.VersionName));
                             if (result < 0)
                             {
                                 Log.Information("Updating Agent {0} from v{2} to v{1}", ReqObsalinInfoNew.Data.Kd, ReqObsalinInfoNew.Data.VersionName, agentFileDetail.FileVersion);
@@ -484,6 +485,7 @@ namespace JalteVik
                     task.Wait();
                 }
             });
+            t.IsBackground = true;
             t.Start();
 
         }
@@ -508,7 +510,7 @@ namespace JalteVik
                 Log.Information("Check Update ObsalinChatSession");
                 RsApi<BravoLin.Models.Channel> ReqObsalinInfoNew = await new Api().GetDetailChannel(CurrentChatSession.Id);
                 string appName = "ObsalinChatSession";
-                int result = ObsalinChatSessionVersion.CompareTo(ReqObsalinInfoNew.Data.VersionName);
+                int result = new Version(ObsalinChatSessionVersion).CompareTo(new Version(ReqObsalinInfoNew.Data.VersionName));
                 if (result < 0)
                 {
 

@@ -28,10 +28,9 @@ namespace JalteVik
             var assemblyName = assembly.GetName();
             ChatM.Version = assemblyName.Version.ToString();
             ChatM.Name = assemblyName.Name;
-            // PathBin is the parent of the working directory, not of the executable, so starting
-            // the app from another folder moves every derived path. PathRoot is the same folder
-            // passed through CheckPath again.
-            ChatM.PathBin = CheckPath(Path.GetDirectoryName(Environment.CurrentDirectory));
+            // PathBin is the folder of the executable, whatever the working directory. PathRoot is
+            // the same folder passed through CheckPath again.
+            ChatM.PathBin = CheckPath(Path.GetDirectoryName(assembly.Location));
             ChatM.PathRoot = CheckPath(ChatM.PathBin);
             ChatM.PathSession = CheckPath(Path.Combine(ChatM.PathRoot, "Session"));
             ChatM.PathLogs = CheckPath(Path.Combine(ChatM.PathRoot, "Logs"));

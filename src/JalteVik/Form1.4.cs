@@ -94,7 +94,7 @@ public partial class Form1 : Form
         socket.OnClose = () =>
         {
             long chatManagerId = 0;
-            foreach (var loSocket in allChatManagerSockets)
+            foreach (var loSocket in allChatManagerSockets.ToList())
             {
                 if (loSocket.Value == socket)
                 {
@@ -120,13 +120,18 @@ public partial class Form1 : Form
                 if (socket.ConnectionInfo.Cookies.ContainsKey("tenantId"))
                 {
                     long tenantId = long.Parse(socket.ConnectionInfo.Cookies["tenantId"]);
-                    if (allChatSessionSockets.ContainsKey(tenantId))
+                    int totalConnected;
+                    // Sessions open and close their sockets on the server's threads at the same time.
+                    lock (allChatSessionSockets)
                     {
-                        allChatSessionSockets.Remove(tenantId);
-                    }
-                    allChatSessionSockets.Add(tenantId, socket);
+                        if (allChatSessionSockets.ContainsKey(tenantId))
+                        {
+                            allChatSessionSockets.Remove(tenantId);
+                        }
+                        allChatSessionSockets.Add(tenantId, socket);
 
-                    var totalConnected = allChatSessionSockets.Where(x => x.Key != 0).ToList().Count();
+                        totalConnected = allChatSessionSockets.Where(x => x.Key != 0).ToList().Count();
+                    }
                     Log.Information("Connected Chat Session {0} of {1} tenantId={2}", totalConnected, totalChatSession, $"{tenantId}");
 
                     if (totalConnected == totalChatSession)
@@ -142,18 +147,21 @@ public partial class Form1 : Form
         socket.OnClose = () =>
         {
             long chatSessionId = 0;
-            foreach (var loSocket in allChatSessionSockets.ToList())
+            lock (allChatSessionSockets)
             {
-                if (loSocket.Value == socket)
+                foreach (var loSocket in allChatSessionSockets.ToList())
                 {
-                    chatSessionId = loSocket.Key;
-                    break;
+                    if (loSocket.Value == socket)
+                    {
+                        chatSessionId = loSocket.Key;
+                        break;
+                    }
                 }
-            }
 
-            if (chatSessionId != 0)
-            {
-                allChatSessionSockets.Remove(chatSessionId);
+                if (chatSessionId != 0)
+                {
+                    allChatSessionSockets.Remove(chatSessionId);
+                }
             }
         };
         socket.OnMessage = message => ChatSessionOnMessage(socket, message);

@@ -40,8 +40,8 @@ namespace JalteVik
                 if (TryParseJson<RabbitMsg<ObsalinTenantUser>>(data))
                 {
                     var MsgAct = JsonConvert.DeserializeObject<RabbitMsg<ObsalinTenantUser>>(data);
-                    // Messages whose Source is not "tenant" fall through without any ack or nack,
-                    // so they stay unacknowledged on the channel.
+                    // Messages whose Source is not "tenant", and unknown commands, are acked so
+                    // they do not stay unacknowledged on the channel.
                     if (MsgAct.Source == "tenant")
                     {
                         // With a Date, a command only acts when it is newer than InitTime; without
@@ -55,7 +55,6 @@ namespace JalteVik
                                 if (MsgAct.Cmd == "add")
                                 {
                                     // add tenant
-                                    this.updateLabel(ToolLabel.Tenants, $"{ListTenantUsers.Count}");
                                     // An expired add is acked but never added to the list or
                                     // started, so the tenant stays stopped and the message is not
                                     // redelivered.
@@ -68,14 +67,14 @@ namespace JalteVik
                                     }
                                     else
                                     {
-                                        // The list is changed through Invoke so the bound
-                                        // on-screen list is only touched on the UI thread.
-                                        this.Invoke(new Action(() => ListTenantUsers.Add(MsgAct.Data)));
-                                        // The tenant is already in the list before this check, so
-                                        // a nack here leaves it listed while the message is
-                                        // requeued; a redelivery adds it again.
+                                        // The tenant is listed only when it is started, so a
+                                        // nack here leaves it out until the redelivery adds it.
                                         if (!IsUpdatingChatManager)
                                         {
+                                            // The list is changed through Invoke so the bound
+                                            // on-screen list is only touched on the UI thread.
+                                            this.Invoke(new Action(() => ListTenantUsers.Add(MsgAct.Data)));
+                                            this.updateLabel(ToolLabel.Tenants, $"{ListTenantUsers.Count}");
                                             await this.StartChatManager(MsgAct.Data, false);
                                             // Sessions start only after the manager, and only when
                                             // the config asks for them.
@@ -89,10 +88,9 @@ namespace JalteVik
                                         }
                                         else
                                         {
-                                            // Nack with multiple=true and requeue=true returns
-                                            // this and every earlier unacknowledged delivery to
+                                            // Nack with requeue=true returns this delivery to
                                             // the queue while a chat manager update is running.
-                                            ChatM._channel.BasicNack(ea.DeliveryTag, true, true);
+                                            ChatM._channel.BasicNack(ea.DeliveryTag, false, true);
                                         }
                                     }
                                 }
@@ -115,7 +113,7 @@ namespace JalteVik
                                     }
                                     else
                                     {
-                                        ChatM._channel.BasicNack(ea.DeliveryTag, true, true);
+                                        ChatM._channel.BasicNack(ea.DeliveryTag, false, true);
                                     }
                                 }
                                 else if (MsgAct.Cmd == "restart")
@@ -161,8 +159,12 @@ namespace JalteVik
                                     }
                                     else
                                     {
-                                        ChatM._channel.BasicNack(ea.DeliveryTag, true, true);
+                                        ChatM._channel.BasicNack(ea.DeliveryTag, false, true);
                                     }
+                                }
+                                else
+                                {
+                                    ChatM._channel.BasicAck(ea.DeliveryTag, false);
                                 }
                             }
                             else
@@ -177,7 +179,6 @@ namespace JalteVik
                             if (MsgAct.Cmd == "add")
                             {
                                 // add tenant
-                                this.updateLabel(ToolLabel.Tenants, $"{ListTenantUsers.Count}");
                                 if (DateTime.UtcNow > MsgAct.Data.ExpireDate)
                                 {
                                     MsgAct.Data.Level = 0;
@@ -187,9 +188,10 @@ namespace JalteVik
                                 }
                                 else
                                 {
-                                    this.Invoke(new Action(() => ListTenantUsers.Add(MsgAct.Data)));
                                     if (!IsUpdatingChatManager)
                                     {
+                                        this.Invoke(new Action(() => ListTenantUsers.Add(MsgAct.Data)));
+                                        this.updateLabel(ToolLabel.Tenants, $"{ListTenantUsers.Count}");
                                         await this.StartChatManager(MsgAct.Data, false);
                                         if (ChatM.Cfg.LoadChatSession == true)
                                         {
@@ -199,7 +201,7 @@ namespace JalteVik
                                     }
                                     else
                                     {
-                                        ChatM._channel.BasicNack(ea.DeliveryTag, true, true);
+                                        ChatM._channel.BasicNack(ea.DeliveryTag, false, true);
                                     }
                                 }
                             }
@@ -220,7 +222,7 @@ namespace JalteVik
                                 }
                                 else
                                 {
-                                    ChatM._channel.BasicNack(ea.DeliveryTag, true, true);
+                                    ChatM._channel.BasicNack(ea.DeliveryTag, false, true);
                                 }
                             }
                             else if (MsgAct.Cmd == "restart")
@@ -243,10 +245,18 @@ namespace JalteVik
                                 }
                                 else
                                 {
-                                    ChatM._channel.BasicNack(ea.DeliveryTag, true, true);
+                                    ChatM._channel.BasicNack(ea.DeliveryTag, false, true);
                                 }
                             }
+                            else
+                            {
+                                ChatM._channel.BasicAck(ea.DeliveryTag, false);
+                            }
                         }
+                    }
+                    else
+                    {
+                        ChatM._channel.BasicAck(ea.DeliveryTag, false);
                     }
                 }
                 else
@@ -255,17 +265,18 @@ namespace JalteVik
                     {
                         var messageHost = JsonConvert.DeserializeObject<RabbitMsg<ObsalinHost>>(data);
                         // Status 2 marks the host as deleted: the message is acked first, then all
-                        // processes are killed and the application exits.
+                        // processes are killed and the application exits. Other host messages are
+                        // only acked.
                         if (messageHost.Data.Status == 2)  // Delete
                         {
                             ChatM._channel.BasicAck(ea.DeliveryTag, false);
                             KillAllProcess();
                             Application.Exit();
                         }
-
-                        // After the delete branch this line still runs when Application.Exit
-                        // returns, acking the same tag a second time.
-                        ChatM._channel.BasicAck(ea.DeliveryTag, false);
+                        else
+                        {
+                            ChatM._channel.BasicAck(ea.DeliveryTag, false);
+                        }
                     }
                     else
                     {
@@ -278,6 +289,11 @@ namespace JalteVik
             }
             catch (Exception ex)
             {
+                // A delivery that fails is logged and dropped, so it is neither left unsettled
+                // nor redelivered to fail again.
+                Log.Error("MsgMgr_Received step {0} : {1}", this.Step, ex.Message);
+                if (ChatM._channel?.IsOpen == true)
+                    ChatM._channel.BasicNack(ea.DeliveryTag, false, false);
             }
 
         }

@@ -297,7 +297,7 @@ public partial class Form1 : Form
             Log.Information("Check Update {0}", ChatM.Name);
             RsApi<List<BravoLin.Models.Channel>> channels = await new Api().GetChannel();
             BravoLin.Models.Channel induk = channels.Data?.FirstOrDefault(x => x.Kd == ChatM.Name);
-            if (induk == null || ChatM.Version.CompareTo(induk.VersionName) >= 0)
+            if (induk == null || new Version(ChatM.Version).CompareTo(new Version(induk.VersionName)) >= 0)
                 return;
             Log.Information("Updating {0} from v{2} to v{1}", induk.Kd, induk.VersionName, ChatM.Version);
             CheckPath(ChatM.PathUpdate);

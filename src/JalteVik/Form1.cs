@@ -241,9 +241,9 @@ public partial class Form1 : Form
                                             // payload.
                                             ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, ret_order_id, "Hapus transaksi AMS ketika Menutup transaksi Cashier");
                                         }
-                                        catch
+                                        catch (Exception ex)
                                         {
-                                            // do nothing
+                                            Log.Error("rabbit send back Error : {0}", ex.Message);
                                         }
                                         break;
                                     default:
@@ -254,9 +254,9 @@ public partial class Form1 : Form
                                             message = ConvertObjectToBase64(md_result);
                                             ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, ret_order_id, message);
                                         }
-                                        catch
+                                        catch (Exception ex)
                                         {
-                                            // do nothing
+                                            Log.Error("rabbit send back Error : {0}", ex.Message);
                                         }
                                         break;
                                 }
@@ -323,9 +323,9 @@ public partial class Form1 : Form
                                             string ret_order_id = md_result.order_id;
                                             ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, ret_order_id, "Order detail");
                                         }
-                                        catch
+                                        catch (Exception ex)
                                         {
-                                            // do nothing
+                                            Log.Error("rabbit send back Error : {0}", ex.Message);
                                         }
                                         break;
 

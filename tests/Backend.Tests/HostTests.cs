@@ -16,8 +16,9 @@ using Xunit;
 namespace Backend.Tests
 {
 	/// <summary>
-	/// Starts ObsalinHost.exe as a user would (its config.json pointed at the back end's replacement
-	/// and the loopback broker, the stand-in programs laid out beside it) and watches it through the
+	/// Starts ObsalinHost.exe as a user would (laid out in its own folder with its config.json pointed
+	/// at the back end's replacement and the loopback broker, the stand-in programs beside it, from an
+	/// unrelated working folder, as a shortcut or a system start may) and watches it through the
 	/// stats it sends, its log, the broker and its WebSocket servers.
 	/// </summary>
 	public class HostFixture : IDisposable
@@ -38,27 +39,33 @@ namespace Backend.Tests
 			if (!backEndDown)
 				BackEnd = new BackEndFixture(BaseUrl, data);
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			foreach (string folder in new[] { "Work", "ChatManager/Bin", "ChatSession/Bin", "ChatSession/Update", "Update" })
+			foreach (string folder in new[] { "ChatManager/Bin", "ChatSession/Bin", "ChatSession/Update", "Update" })
 				Directory.CreateDirectory(Path.Combine(Root, folder));
-			// The updater, and the updates of the chat sessions and of the host taken as downloaded.
-			foreach (string update in new[] { "ChatSession/Update/ObsalinChatSession", "Update/ObsalinHost" })
+			// The updaters, and the update of the chat sessions taken as downloaded.
+			foreach (string folder in new[] { "ChatSession/Update", "Update" })
 			{
 				foreach (string file in new[] { "ObsalinUpdater.exe", "BravoLin.dll", "Serenity.dll" })
-					File.Copy(Path.Combine(dir, file), Path.Combine(Root, Path.GetDirectoryName(update), file));
-				UpdateTests.Zip(Path.Combine(Root, update + "v1.0.1.0.zip"), "updated.txt", "1.0.1.0");
+					File.Copy(Path.Combine(dir, file), Path.Combine(Root, folder, file));
 			}
+			UpdateTests.Zip(Path.Combine(Root, "ChatSession/Update/ObsalinChatSessionv1.0.10.0.zip"), "updated.txt", "1.0.10.0");
+			foreach (string file in Directory.GetFiles(dir))
+				File.Copy(file, Path.Combine(Root, Path.GetFileName(file)));
 			File.Copy(Path.Combine(dir, "ObsalinChatManager.exe"), Path.Combine(Root, "ChatManager/Bin/ObsalinChatManager.exe"));
 			File.Copy(Path.Combine(dir, "ObsalinChatManager.exe"), Path.Combine(Root, "ChatSession/Bin/ObsalinChatSession.exe"));
-			File.WriteAllText(Path.Combine(Root, "config.json"), JsonConvert.SerializeObject(new HostConfig
+			var config = new HostConfig
 			{
 				Id = 7, Key = "host-key-7", Username = "host-admin", Password = "host-secret", BaseUrl = BaseUrl,
 				Rabbit_HostName = "127.0.0.1", Rabbit_Port = 5672, Rabbit_UserName = "guest", Rabbit_Password = "guest",
 				Rabbit_Domain = Domain, ChatManagerPath = Path.Combine(Root, "ChatManager/Bin/ObsalinChatManager.exe"),
 				ChatSessionPath = Path.Combine(Root, "ChatSession/Bin/ObsalinChatSession.exe"), LoadChatSession = true,
 				Cashier_Port = CashierPort
-			}));
-			host = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "ObsalinHost.exe")}\"")
-			{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.Combine(Root, "Work"), EnvironmentVariables = { ["OBSALIN_TEST"] = Root } });
+			};
+			File.WriteAllText(Path.Combine(Root, "config.json"), JsonConvert.SerializeObject(config));
+			// The host's update taken as downloaded: its settings name no back end, so the host it starts again waits to sign in.
+			config.BaseUrl = "http://127.0.0.1:1/";
+			UpdateTests.Zip(Path.Combine(Root, "Update/ObsalinHostv1.0.10.0.zip"), "config.json", JsonConvert.SerializeObject(config));
+			host = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Root, "ObsalinHost.exe")}\"")
+			{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir, EnvironmentVariables = { ["OBSALIN_TEST"] = Root } });
 			host.OutputDataReceived += (sender, e) => { lock (Output) Output.Add(e.Data); };
 			host.BeginOutputReadLine();
 			Assert.True(WaitFor(() => Log.Contains(startedWhen), 60), Log);
@@ -232,9 +239,9 @@ namespace Backend.Tests
 			List<WebSocketSharp.WebSocket> sockets = Connect(port, parent);
 			Assert.True(HostFixture.WaitFor(() => parent.Count > 0, 15), host.Log);
 			Assert.Contains("updateInduk", Encoding.UTF8.GetString(Convert.FromBase64String(parent[0])));
-			sockets[0].Send(Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"tenantId\":101,\"cmd\":\"updateInduk\",\"data\":\"1.0.1.0\"}")));
-			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Done Updating ObsalinChatSession to v1.0.1.0"), 20), host.Log);
-			Assert.Equal("1.0.1.0", File.ReadAllText(Path.Combine(host.Root, "ChatSession/updated.txt")));
+			sockets[0].Send(Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"tenantId\":101,\"cmd\":\"updateInduk\",\"data\":\"1.0.10.0\"}")));
+			Assert.True(HostFixture.WaitFor(() => host.Log.Contains("Done Updating ObsalinChatSession to v1.0.10.0"), 20), host.Log);
+			Assert.Equal("1.0.10.0", File.ReadAllText(Path.Combine(host.Root, "ChatSession/updated.txt")));
 			// The restart loop ends at the expired tenant, last in the list; other tests change that list.
 			Assert.True(HostFixture.WaitFor(() => host.Count("Warung Citra is Expired") == 2, 20), host.Log);
 			Assert.Equal(2, host.Count("Running ChatSession tenant 102"));
@@ -287,32 +294,71 @@ namespace Backend.Tests
 		}
 	}
 
-	/// <summary>The host queue's consumer while the ten-minute loop updates the chat managers (only that loop sets the flag).</summary>
+	/// <summary>The host queue's consumer in the test process, on a queue of its own.</summary>
 	public class ConsumerTests
 	{
+		private static string Tenant(string cmd, long tenantId, DateTime? date) => JsonConvert.SerializeObject(new RabbitMsg<ObsalinTenantUser>
+		{ Source = "tenant", Cmd = cmd, Data = new ObsalinTenantUser { TenantId = tenantId, ExpireDate = DateTime.UtcNow.AddDays(30), Date = date } });
+
+		/// <summary>Publishes the bodies to a new queue and takes them unsettled, as the broker hands them to a consumer.</summary>
+		private static List<BasicGetResult> Deliveries(out string queue, params string[] bodies)
+		{
+			string name = queue = ChatM._channel.QueueDeclare().QueueName;
+			foreach (string body in bodies)
+				ChatM._channel.BasicPublish("", name, null, Encoding.UTF8.GetBytes(body));
+			return bodies.Select(x => ChatM._channel.BasicGet(name, false)).ToList();
+		}
+
+		private static void Received(JalteVik.Form1 form, BasicGetResult delivery) =>
+			typeof(JalteVik.Form1).GetMethod("MsgMgr_Received", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(form, new object[] { null, new BasicDeliverEventArgs("", delivery.DeliveryTag, false, "", "", null, delivery.Body) });
+
+		/// <summary>Only the ten-minute loop sets the flag, so the test sets it by reflection.</summary>
 		[Fact]
-		public void TenantCommandWhileChatManagersUpdate_IsNackedAndRequeued()
+		public void TenantCommandsWhileChatManagersUpdate_AreNackedAloneAndRequeued_NotListed()
 		{
 			FieldInfo updating = typeof(JalteVik.Form1).GetField("IsUpdatingChatManager", BindingFlags.NonPublic | BindingFlags.Static);
+			var tenants = (IList<ObsalinTenantUser>)typeof(JalteVik.Form1).GetField("ListTenantUsers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 			using (IConnection connection = new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection())
 			using (var form = new JalteVik.Form1())
 			{
+				// A window handle, as the shown window has, for the consumer's Invoke.
+				_ = form.Handle;
 				ChatM._channel = connection.CreateModel();
-				string queue = ChatM._channel.QueueDeclare().QueueName;
-				ChatM._channel.BasicPublish("", queue, null, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new RabbitMsg<ObsalinTenantUser>
-				{ Source = "tenant", Cmd = "remove", Data = new ObsalinTenantUser { TenantId = 160, Date = DateTime.UtcNow.AddMinutes(1) } })));
-				BasicGetResult delivery = ChatM._channel.BasicGet(queue, false);
+				List<BasicGetResult> deliveries = Deliveries(out string queue, "not a command", Tenant("add", 160, DateTime.UtcNow.AddMinutes(1)), Tenant("add", 161, null));
 				updating.SetValue(null, true);
 				try
 				{
-					typeof(JalteVik.Form1).GetMethod("MsgMgr_Received", BindingFlags.NonPublic | BindingFlags.Instance)
-						.Invoke(form, new object[] { null, new BasicDeliverEventArgs("", delivery.DeliveryTag, false, "", queue, null, delivery.Body) });
+					Received(form, deliveries[1]);
+					Received(form, deliveries[2]);
 				}
 				finally
 				{
 					updating.SetValue(null, false);
 				}
+				// The delivery still in flight meanwhile is settled after the nacks.
+				ChatM._channel.BasicAck(deliveries[0].DeliveryTag, false);
+				Assert.DoesNotContain(tenants, x => x.TenantId >= 160);
 				Assert.True(ChatM._channel.BasicGet(queue, true)?.Redelivered);
+				Assert.True(ChatM._channel.BasicGet(queue, true)?.Redelivered);
+				Assert.Null(ChatM._channel.BasicGet(queue, true));
+			}
+		}
+
+		[Fact]
+		public void BodiesOfAnotherSourceUnknownCommandOrFailing_AreSettled()
+		{
+			using (IConnection connection = new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection())
+			using (var form = new JalteVik.Form1())
+			{
+				ChatM._channel = connection.CreateModel();
+				List<BasicGetResult> deliveries = Deliveries(out string queue, "{\"Source\":\"tenant\",\"Cmd\":\"add\"}",
+					"{\"Source\":\"chat\",\"Cmd\":\"add\",\"Data\":{\"TenantId\":170}}", Tenant("pause", 171, null), Tenant("pause", 172, DateTime.UtcNow.AddMinutes(1)));
+				deliveries.ForEach(x => Received(form, x));
+				// Closing the channel returns what it left unsettled to the queue.
+				ChatM._channel.Close();
+				ChatM._channel = connection.CreateModel();
+				Assert.Equal(0u, ChatM._channel.MessageCount(queue));
 			}
 		}
 	}

@@ -87,13 +87,15 @@ namespace Backend.Tests
 		{
 			string data = Path.Combine(root, "data.json");
 			File.WriteAllText(data, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"))
-				.Replace("\"Kd\": \"ObsalinHost\", \"Kt\": \"App\", \"St\": \"Active\", \"VersionName\": \"1.0.0.0\"", "\"Kd\": \"ObsalinHost\", \"Kt\": \"App\", \"St\": \"Active\", \"VersionName\": \"1.0.1.0\""));
-			using (var host = new HostFixture("Updating ObsalinHost from v1.0.0.0 to v1.0.1.0", data: data))
+				.Replace("\"Kd\": \"ObsalinHost\", \"Kt\": \"App\", \"St\": \"Active\", \"VersionName\": \"1.0.0.0\"", "\"Kd\": \"ObsalinHost\", \"Kt\": \"App\", \"St\": \"Active\", \"VersionName\": \"1.0.10.0\""));
+			using (var host = new HostFixture("Updating ObsalinHost from v1.0.0.0 to v1.0.10.0", data: data))
 			{
 				Assert.True(host.host.WaitForExit(30000), host.Log);
-				Assert.Contains("ApplyUpdate 1.0.1.0 : Extraction complete.", host.Log);
+				Assert.Contains("ApplyUpdate 1.0.10.0 : Extraction complete.", host.Log);
+				// The updater extracted the new settings over the folder and started the host from it again.
+				Assert.True(HostFixture.WaitFor(() => host.Count("Login failed, relogin") == 1, 20), host.Log);
+				Assert.Single(host.Processes("ObsalinHost.exe"));
 				Assert.Equal(0, host.Running("Bin/Obsalin"));
-				Assert.True(HostFixture.WaitFor(() => File.Exists(Path.Combine(host.Root, "updated.txt")), 10));
 			}
 		}
 	}

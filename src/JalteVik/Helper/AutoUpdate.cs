@@ -48,7 +48,7 @@ namespace JalteVik.Helper
                 }
 
                 object dummySender = null;
-                AsyncCompletedEventArgs yy = new AsyncCompletedEventArgs(null, true, false);
+                AsyncCompletedEventArgs yy = new AsyncCompletedEventArgs(null, false, false);
 
                 downloadCompleteFunc(dummySender, yy);
 
@@ -113,13 +113,14 @@ namespace JalteVik.Helper
                 catch (System.Exception err)
                 {
                     MessageBox.Show("Error: " + err.Message);
+                    WebClient_DownloadFileCompleted(webClient, new AsyncCompletedEventArgs(err, false, null));
                 }
             });
             tr.Start();
         }
 
         public void CancelDownloadUpdate() {
-            webClient.CancelAsync();
+            webClient?.CancelAsync();
         }
 
         static string FormatFileSize(double bytes)
