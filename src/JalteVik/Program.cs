@@ -8,9 +8,9 @@ internal static class Program
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new Form1());
-        // Under Mono, Application.Exit ends the loop without FormClosed; the update loops' threads
-        // would keep the process alive, and Environment.Exit waits seconds for the threads blocked in
-        // sockets, while the copy that Restart starts binds the same ports a second later.
+        // Under Mono, Application.Exit ends the loop without FormClosed, and Environment.Exit waits
+        // seconds for the threads blocked in sockets, while the copy that Restart starts binds the
+        // same ports a second later.
         System.Diagnostics.Process.GetCurrentProcess().Kill();
     }
 }
