@@ -145,7 +145,7 @@ namespace Backend.Tests
 		}
 
 		[Fact]
-		public void UpdateStats_SignInWorksButServerKeepsDenying_SignsInAgainOnceThenGivesUp()
+		public async Task UpdateStats_SignInWorksButServerKeepsDenying_SignsInAgainOnceThenGivesUp()
 		{
 			var paths = new List<string>();
 			HttpListener listener = Listen(context =>
@@ -162,10 +162,10 @@ namespace Backend.Tests
 			backEnd.SignOut(url);
 			ChatM.ApiSession.Cookie = "expired";
 			Task<RsApi<ObsalinHost>> stats = api.UpdateStats(7, "host-key-7", new ObsalinHost());
-			bool ended = stats.Wait(10000);
+			bool ended = await Task.WhenAny(stats, Task.Delay(10000)) == stats;
 			listener.Stop();
 			Assert.True(ended, $"{paths.Count} requests");
-			Assert.True(stats.Result.IsError);
+			Assert.True((await stats).IsError);
 			Assert.Equal(4, paths.Count(x => x.EndsWith("UpdateStats")));
 		}
 	}
