@@ -44,8 +44,7 @@ namespace BravoLin
 					if (!string.IsNullOrEmpty(Hasil.Output))
 					{
 						Step = 7;
-						ObsalinLogin Hasils = JsonConvert.DeserializeObject<ObsalinLogin>(Hasil.Output);
-						ChatM.CurrentUser = Hasils.Entity;
+						ChatM.CurrentUser = JsonConvert.DeserializeObject<ObsalinLogin>(Hasil.Output).Entity;
 						Step = 8;
 						foreach (Cookie item in response.Cookies)
 						{
@@ -65,9 +64,8 @@ namespace BravoLin
 				else
 				{
 					Step = 9;
-					string ErrorMessageErrorMessage = response.Data?.Error?.Message;
 					Hasil.IsError = true;
-					Hasil.ErrMsg = $"LoginAsync step {Step} : {ErrorMessageErrorMessage ?? response.ErrorMessage}";
+					Hasil.ErrMsg = $"LoginAsync step {Step} : {response.Data?.Error?.Message ?? response.ErrorMessage}";
 				}
 			}
 			catch (Exception ex)
@@ -93,14 +91,14 @@ namespace BravoLin
 				if (!string.IsNullOrEmpty(ChatM.Cfg.Username) && !string.IsNullOrEmpty(ChatM.Cfg.Password))
 				{
 					Step = 3;
-					var Rs = await LoginAsync(ChatM.Cfg.Username, ChatM.Cfg.Password);
+					await LoginAsync(ChatM.Cfg.Username, ChatM.Cfg.Password);
 					if (!string.IsNullOrEmpty(ChatM.ApiSession.Cookie))
 					{
 						Step = 4;
 						// Success is judged by the shared session cookie, not by the result of
 						// LoginAsync, because LoginAsync reports no error when the reply is OK but
 						// carries no auth cookie.
-						return Hasil; ;
+						return Hasil;
 					}
 				}
 				Hasil.IsError = true;
@@ -194,8 +192,7 @@ namespace BravoLin
 					}
 					Step = 7;
 					Hasil.IsError = true;
-					string ErrorMessageErrorMessage = response.Data?.Error?.Message;
-					Hasil.ErrMsg = $"ListAsync step {Step} : {ErrorMessageErrorMessage ?? response.ErrorMessage}";
+					Hasil.ErrMsg = $"ListAsync step {Step} : {response.Data?.Error?.Message ?? response.ErrorMessage}";
 					Log.Error(Hasil.ErrMsg);
 					return Hasil;
 				}
