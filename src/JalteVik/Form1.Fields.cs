@@ -52,6 +52,7 @@ public partial class Form1 : Form
 
     private static Dictionary<long, string> ListRunningChannel = new Dictionary<long, string>();
 
+    // ChatManager's Allsockets
     private static Dictionary<long, IWebSocketConnection> allChatManagerSockets =
                 new Dictionary<long, IWebSocketConnection>();
 
@@ -67,6 +68,9 @@ public partial class Form1 : Form
     private static bool reconnectRabbit = false;
     public static int reconnectCountdownDurationStart = 8;
     public static int reconnectCountdownStateMax = 6;
+    // Multiply countdown duration with reconnectCountdownState
+    // every failed reconnection we can wait longer for every failed reconnection
+    // Once success reset to 1 and reset reconnectProgress to 0
     public static int reconnectCountdownState = 1;
     public static int reconnectProgress = 0;
 

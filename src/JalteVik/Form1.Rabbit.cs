@@ -38,14 +38,6 @@ namespace JalteVik;
 
 public partial class Form1 : Form
 {
-    // ChatManager's Allsockets
-
-
-    // Multiply countdown duration with reconnectCountdownState
-    // every failed reconnection we can wait longer for every failed reconnection
-    // Once success reset to 1 and reset reconnectProgress to 0
-
-
     /// <summary>
     /// Tears down any previous channel and connection, opens new ones, declares the queue and
     /// starts consuming. It always returns a completed task. Failures are logged or passed to
@@ -83,7 +75,7 @@ public partial class Form1 : Form
                     if (ChatM._channel != null)
                     {
                         ChatM._channel.Close();
-                        ((IDisposable)ChatM._channel).Dispose();
+                        ChatM._channel.Dispose();
                         ChatM._channel = null;
                     }
 
@@ -94,7 +86,7 @@ public partial class Form1 : Form
                     {
                         step = 5;
                         ChatM._connection.Close(TimeSpan.Zero);
-                        ((IDisposable)ChatM._connection).Dispose();
+                        ChatM._connection.Dispose();
                         ChatM._connection = null;
                     }
                     Log.Information($"RabbitMQ Closed");
