@@ -1,7 +1,6 @@
 using Fleck;
 using Newtonsoft.Json;
 using System.Diagnostics;
-using Newtonsoft.Json;
 using Serilog;
 using System.Threading.Channels;
 using BravoLin;
@@ -41,13 +40,10 @@ namespace JalteVik
                     IsUpdatingChatManager = true;
                     try
                     {
-                        Task task = CheckUpdateWAService();
-                        task.Wait();
+                        CheckUpdateWAService().Wait();
                     }
                     catch (Exception ex) { }
-                    Task<bool> tChatManger = CheckUpdateChatManager();
-                    tChatManger.Wait();
-                    bool update = tChatManger.Result;
+                    bool update = CheckUpdateChatManager().Result;
                     if (update)
                     {
                         foreach (ObsalinTenantUser tenant in ListTenantUsers)
@@ -58,23 +54,17 @@ namespace JalteVik
                             }
                             else
                             {
-                                Task taskStart = StartChatManager(tenant);
-                                taskStart.Wait();
+                                StartChatManager(tenant).Wait();
                             }
 
                         }
-                        Task waiting = Task.Delay(TimeSpan.FromSeconds(10));
-                        waiting.Wait();
+                        Task.Delay(TimeSpan.FromSeconds(10)).Wait();
 
                     }
 
-                    Task<bool> tChatManagerShared = CheckUpdateChatManagerShared();
-                    tChatManagerShared.Wait();
-                    bool updateCMSH = tChatManagerShared.Result;
-                    Task waiting2 = Task.Delay(TimeSpan.FromSeconds(10));
-                    waiting2.Wait();
-                    Task tChatManagerAgent = CheckUpdateChatManagerAgent();
-                    tChatManagerAgent.Wait();
+                    CheckUpdateChatManagerShared().Wait();
+                    Task.Delay(TimeSpan.FromSeconds(10)).Wait();
+                    CheckUpdateChatManagerAgent().Wait();
                     IsUpdatingChatManager = false;
                 }
             });
@@ -88,7 +78,7 @@ namespace JalteVik
             try
             {
                 Log.Information("Check Update ObsalinChatManager");
-                RsApi<BravoLin.Models.Channel> ReqObsalinInfoNew = await new Api().GetDetailChannel((CurrentChatManager.Id));
+                RsApi<BravoLin.Models.Channel> ReqObsalinInfoNew = await new Api().GetDetailChannel(CurrentChatManager.Id);
                 string appName = "ObsalinChatManager";
                 FileVersionInfo ChatManagerExeDetail = FileVersionInfo.GetVersionInfo(ChatM.Cfg.ChatManagerPath);
                 ObsalinChatManagerVersion = ChatManagerExeDetail.FileVersion;
@@ -102,7 +92,7 @@ namespace JalteVik
                         await KillProcessByIdAsync(item.ProcessId);
                     }
                     string FileZip = $"{ReqObsalinInfoNew.Data.Kd}v{ReqObsalinInfoNew.Data.VersionName}.zip";
-                    bool sukses = await ChatM.DownloadZIP($"https://downloads.example/App/{FileZip}", Path.Combine(ChatManagerRootPath, FileZip), ChatManagerBinPath);
+                    await ChatM.DownloadZIP($"https://downloads.example/App/{FileZip}", Path.Combine(ChatManagerRootPath, FileZip), ChatManagerBinPath);
                     return true;
                 }
 
@@ -147,13 +137,12 @@ namespace JalteVik
                         await SendAllMsgChatManager("updatingChatManagerShared", JsonConvert.SerializeObject(ReqObsalinInfoNew.Data));
                         ListRunningChannel.Keys.ToList().ForEach(async x =>
                         {
-                            string name = ListRunningChannel[x];
                             await KillProcessByName($"ChatManagerShared");
                         });
 
                         await Task.Delay(TimeSpan.FromSeconds(3));
                         string FileZip = $"{ReqObsalinInfoNew.Data.Kd}.zip";
-                        bool sukses = await ChatM.DownloadZIP($"https://downloads.example/{FileZip}", Path.Combine(ChatManagerRootPath, FileZip), ChatManagerAgentPath);
+                        await ChatM.DownloadZIP($"https://downloads.example/{FileZip}", Path.Combine(ChatManagerRootPath, FileZip), ChatManagerAgentPath);
                         await SendAllMsgChatManager("updatedChatManagerShared", JsonConvert.SerializeObject(ReqObsalinInfoNew.Data));
                         return true;
                     }
@@ -184,7 +173,7 @@ namespace JalteVik
                     {
                         string WAServiceCurrentVersion = File.ReadAllText(fileVersion).Trim();
 
-                        RsApi<BravoLin.Models.Channel> ReqObsalinInfoNew = await new Api().GetDetailChannel((1567));
+                        RsApi<BravoLin.Models.Channel> ReqObsalinInfoNew = await new Api().GetDetailChannel(1567);
                         if (ReqObsalinInfoNew.IsError)
                         {
                             Log.Error("GetDetailChannel {0} Error {1}", "ObsalinWAService", ReqObsalinInfoNew.Data);
@@ -197,7 +186,7 @@ namespace JalteVik
                                 Log.Information("Updating {0} from v{2} to v{1}", ReqObsalinInfoNew.Data.Kd, ReqObsalinInfoNew.Data.VersionName, WAServiceCurrentVersion);
 
                                 string FileZip = $"Obsalin{ReqObsalinInfoNew.Data.Kd}.zip";
-                                bool sukses = await ChatM.DownloadZIP($"https://downloads.example/{FileZip}", Path.Combine(ChatManagerRootPath, FileZip), pathWAService);
+                                await ChatM.DownloadZIP($"https://downloads.example/{FileZip}", Path.Combine(ChatManagerRootPath, FileZip), pathWAService);
                                 RestartService("ObsalinWaService", 10);
                             }
                         }
@@ -247,7 +236,7 @@ namespace JalteVik
                     if(ingnoreChannels.Contains(agentId))
                         continue;
                     string name = ListRunningChannel[agentId];
-                    RsApi<BravoLin.Models.Channel> ReqObsalinInfoNew = await new Api().GetDetailChannel((agentId));
+                    RsApi<BravoLin.Models.Channel> ReqObsalinInfoNew = await new Api().GetDetailChannel(agentId);
                     if(ReqObsalinInfoNew.Data == null)
                         continue;
                     string fileName = $"Obsalin{ReqObsalinInfoNew.Data.Kd}.exe";
@@ -266,15 +255,15 @@ namespace JalteVik
                                 await SendAllMsgChatManager("updatingAgent", JsonConvert.SerializeObject(ReqObsalinInfoNew.Data));
                                 await KillProcessByName($"Obsalin{name}");
                                 await Task.Delay(TimeSpan.FromSeconds(3));
-                                bool sukses = await ChatM.DownloadZIP($"https://downloads.example/{FileZip}", Path.Combine(ChatManagerRootPath, FileZip), ChatManagerAgentPath);
+                                await ChatM.DownloadZIP($"https://downloads.example/{FileZip}", Path.Combine(ChatManagerRootPath, FileZip), ChatManagerAgentPath);
                                 await SendAllMsgChatManager("updatedAgent", JsonConvert.SerializeObject(ReqObsalinInfoNew.Data));
-                            };
+                            }
                         }
 
                     }
                     else
                     {
-                        bool sukses = await ChatM.DownloadZIP($"https://downloads.example/{FileZip}", Path.Combine(ChatManagerRootPath, FileZip), ChatManagerAgentPath);
+                        await ChatM.DownloadZIP($"https://downloads.example/{FileZip}", Path.Combine(ChatManagerRootPath, FileZip), ChatManagerAgentPath);
                     }
 
 
@@ -406,17 +395,10 @@ namespace JalteVik
             try
             {
 
-                string slash = @"\";
-                if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
-                {
-                    slash = "/";
-                }
-
                 string chatSessionParentDir = ChatM.Cfg.ChatSessionPath.Split(new[] { "Bin" }, StringSplitOptions.None)[0];
                 string updaterPath = Path.Combine(Path.Combine(chatSessionParentDir, "Update"), "ObsalinUpdater.exe");
                 string zipFilePath = Path.Combine(Path.Combine(chatSessionParentDir, "Update"), $"ObsalinChatSessionv{version.Replace("\"", "")}.zip");
                 string nameExeExtract = "ObsalinChatSession.exe";
-                string extractFilePath = zipFilePath;
 
 
                 ProcessStartInfo startInfo = new ProcessStartInfo
@@ -430,7 +412,7 @@ namespace JalteVik
                 };
 
                 startInfo.Arguments = $"\"{nameExeExtract}\"";
-                startInfo.Arguments += $" \"{extractFilePath}\"";
+                startInfo.Arguments += $" \"{zipFilePath}\"";
                 startInfo.Arguments += $" \"{chatSessionParentDir}\"";
                 var process = new Process();
                 process.StartInfo = startInfo;
@@ -481,8 +463,7 @@ namespace JalteVik
                         break;
                     }
                     Thread.Sleep(TimeSpan.FromMinutes(60));
-                    Task task = CheckUpdateChatSession();
-                    task.Wait();
+                    CheckUpdateChatSession().Wait();
                 }
             });
             t.IsBackground = true;
