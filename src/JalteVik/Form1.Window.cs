@@ -45,18 +45,17 @@ namespace JalteVik
             // Header clicks report RowIndex -1, which has no bound tenant.
             if (e.RowIndex < 0) return;
 
-            // 1. Access the data binding item from the grid's current row
+            // Access the data binding item from the grid's current row
             ObsalinTenantUser tenant = tenantsGrid.Rows[e.RowIndex].DataBoundItem as ObsalinTenantUser;
 
-            // 2. Dispatch on the clicked column
+            // Dispatch on the clicked column
             if (tenantsGrid.Columns[e.ColumnIndex].Name == "Chat")
             {
                 // Only the first process recorded for the tenant is focused.
                 var process = ChatM.HostProcesses.FirstOrDefault(x => x.TenantId == tenant.TenantId);
                 if (process != null)
                 {
-                    var ProcessIds = process.ProcessId;
-                    FocusToProcessWindow(ProcessIds);
+                    FocusToProcessWindow(process.ProcessId);
                 }
                 else
                 {
@@ -73,8 +72,7 @@ namespace JalteVik
 
                     if (process != null)
                     {
-                        var ProcessIds = process.ProcessId;
-                        FocusToProcessWindow(ProcessIds);
+                        FocusToProcessWindow(process.ProcessId);
                     }
                     else
                     {
@@ -173,8 +171,7 @@ namespace JalteVik
             var process = ChatM.HostProcesses.FirstOrDefault(x => x.TenantId == tenant.TenantId);
             if (process != null)
             {
-                var ProcessIds = process.ProcessId;
-                FocusToProcessWindow(ProcessIds);
+                FocusToProcessWindow(process.ProcessId);
             }
             else
             {
