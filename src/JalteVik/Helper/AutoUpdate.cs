@@ -47,10 +47,7 @@ namespace JalteVik.Helper
                     downloadCompleteFunc = DownloadComplete;
                 }
 
-                object dummySender = null;
-                AsyncCompletedEventArgs yy = new AsyncCompletedEventArgs(null, false, false);
-
-                downloadCompleteFunc(dummySender, yy);
+                downloadCompleteFunc(null, new AsyncCompletedEventArgs(null, false, false));
 
                 return;
             }
@@ -131,26 +128,18 @@ namespace JalteVik.Helper
             }
             else if (bytes < 1024 * 1024)
             {
-                double kilobytes = (double)bytes / 1024;
+                double kilobytes = bytes / 1024;
                 return $"{kilobytes:N2} KB";
             }
             else
             {
-                double megabytes = (double)bytes / (1024 * 1024);
+                double megabytes = bytes / (1024 * 1024);
                 return $"{megabytes:N2} MB";
             }
         }
 
         public void ApplyUpdate(string obsalinVersion, Action<bool, String> onSuccess)
         {
-
-            string slash = @"\";
-
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
-            {
-                slash = @"/";
-            }
-
             string searchString = "ObsalinHostv"+ obsalinVersion + ".zip";
 
             string[] results = SearchFilesByPartialName(BravoLin.ChatM.PathUpdate, searchString);
@@ -214,7 +203,6 @@ namespace JalteVik.Helper
             string extractDirectory = BravoLin.ChatM.PathRoot 
                 + slash;
 
-            string zipPath = zipFilePath;
             ProcessStartInfo startInfo = new ProcessStartInfo
             {
                 FileName = updaterExePath,
@@ -224,7 +212,7 @@ namespace JalteVik.Helper
                 WindowStyle = ProcessWindowStyle.Normal,
                 // The last quote is left open on Windows, where a closing quote after the trailing
                 // backslash would be read as part of the folder; Linux rejects an open quote.
-                Arguments = $"\"{updaterExeExtractPath}\" \"{zipPath}" +
+                Arguments = $"\"{updaterExeExtractPath}\" \"{zipFilePath}" +
                 $"\" \"{extractDirectory}" + (slash == "/" ? "\"" : "")
             };
 
