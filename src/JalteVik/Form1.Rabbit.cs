@@ -228,10 +228,9 @@ public partial class Form1 : Form
                                     case "order_return":
                                         try
                                         {
-                                            string ret_order_id = md_result.order_id;
                                             // order_return forwards a fixed notice instead of the
                                             // payload.
-                                            ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, ret_order_id, "Hapus transaksi AMS ketika Menutup transaksi Cashier");
+                                            ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, md_result.order_id, "Hapus transaksi AMS ketika Menutup transaksi Cashier");
                                         }
                                         catch (Exception ex)
                                         {
@@ -241,10 +240,9 @@ public partial class Form1 : Form
                                     default:
                                         try
                                         {
-                                            string ret_order_id = md_result.order_id;
                                             // Change to Base64
                                             message = ConvertObjectToBase64(md_result);
-                                            ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, ret_order_id, message);
+                                            ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, md_result.order_id, message);
                                         }
                                         catch (Exception ex)
                                         {
@@ -270,12 +268,11 @@ public partial class Form1 : Form
                                 switch (md_result.type)
                                 {
                                     case "customer_coupon":
-                                        string ret_order_id = md_result.order_id;
                                         // The member name is read from the raw JSON text and put
                                         // in front of it.
                                         string member = GetMemberNameFromString(message);
                                         message = $"Member : {member}. {message}";
-                                        ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, ret_order_id, message);
+                                        ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, md_result.order_id, message);
                                         break;
 
                                     default:
@@ -312,8 +309,7 @@ public partial class Form1 : Form
                                     case "order_detail":
                                         try
                                         {
-                                            string ret_order_id = md_result.order_id;
-                                            ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, ret_order_id, "Order detail");
+                                            ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, md_result.order_id, "Order detail");
                                         }
                                         catch (Exception ex)
                                         {
@@ -367,8 +363,7 @@ public partial class Form1 : Form
                                         // will forward to ChatManager
                                         if (sentToChatManager)
                                         {
-                                            string ret_order_id = md_result.order_id;
-                                            ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, ret_order_id, $"Order berhasil ditutup pada {DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}");
+                                            ChatWebSocket.SendOrderMessageChatM(md_result.from_uid, md_result.order_id, $"Order berhasil ditutup pada {DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}");
                                             Log.Information($"3. FORWARDED CLOSE ORDER TO CASHIER WEIGHTER {DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}:" + md_result.from_uid);
                                         }
                                     }
