@@ -76,7 +76,7 @@ public partial class Form1 : Form
 
     private static CancellationTokenSource CancellationTokenSourceUpdate = new CancellationTokenSource();
     private static bool IsUpdatingChatManager = false;
-    public static List<long> ingnoreChannels = new() { 1557, 1530, 19 };
+    public static List<long> ignoreChannels = new() { 1557, 1530, 19 };
 
     private static CancellationTokenSource CancellationTokenSourceUpdateCs = new CancellationTokenSource();
 

@@ -233,7 +233,7 @@ namespace JalteVik
                 Log.Information("Check Update Agent ChatManager");
                 foreach (long agentId in ListRunningChannel.Keys.ToList())
                 {
-                    if(ingnoreChannels.Contains(agentId))
+                    if(ignoreChannels.Contains(agentId))
                         continue;
                     string name = ListRunningChannel[agentId];
                     RsApi<BravoLin.Models.Channel> ReqObsalinInfoNew = await new Api().GetDetailChannel(agentId);
